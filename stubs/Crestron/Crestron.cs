@@ -1,0 +1,94 @@
+// Plain stand-in for the controller host's driver SDK (not served by any registry): only the
+// members the driver calls, enough for it to build and run outside the host.
+using System;
+using System.Collections.Generic;
+
+namespace Crestron.SimplSharp
+{
+    public static class CrestronConsole
+    {
+        /// <summary>Name of the environment variable holding the host's "version" reply.</summary>
+        public const string VersionVariable = "CRESTRON_VERSION_REPLY";
+
+        public static Action<string> output = Console.WriteLine;
+
+        public static void PrintLine(string text)
+        {
+            output?.Invoke(text);
+        }
+
+        // Only "version" is known: it answers with the text of VersionVariable, false and empty
+        // when that is unset.
+        public static bool SendControlSystemCommand(string command, ref string reply)
+        {
+            string v = command == "version" ? Environment.GetEnvironmentVariable(VersionVariable) : null;
+            reply = v ?? string.Empty;
+            return v != null;
+        }
+    }
+}
+
+namespace Crestron.SimplSharp.Reflection { }
+namespace Crestron.SimplSharpPro.UI { }
+namespace Crestron.DeviceDrivers.EntityModel { }
+
+namespace Crestron.DeviceDrivers.EntityModel.Data
+{
+    public struct DriverEntityValue
+    {
+        public object Value;
+        public DriverEntityValue(object value) { Value = value; }
+        public override string ToString() => Value?.ToString();
+    }
+
+    public class DriverEntityValueRange
+    {
+        public double Min;
+        public double Max;
+        public double Step;
+    }
+}
+
+namespace Crestron.DeviceDrivers.SDK
+{
+    /// <summary>What the host hands a driver when it creates it.</summary>
+    public class DriverControllerCreationArgs
+    {
+        public string Id = "driver";
+    }
+
+    public class DriverImplementationResources
+    {
+    }
+}
+
+namespace Crestron.DeviceDrivers.SDK.EntityModel
+{
+    public enum DeviceUxCategory
+    {
+        Other,
+        Sensor,
+        Thermostat,
+        Light,
+        Appliance
+    }
+
+    /// <summary>Errors reported per setup field by an apply, keyed by field.</summary>
+    public class ConfigurationItemErrors : Dictionary<string, string>
+    {
+    }
+
+    /// <summary>The host's settings store for one driver: field values and saved values.</summary>
+    public class DataDrivenConfigurationController
+    {
+        public enum ApplyConfigurationAction
+        {
+            Apply,
+            Validate,
+            Cancel
+        }
+
+        public readonly Dictionary<string, DriverEntityValue?> Values = new Dictionary<string, DriverEntityValue?>();
+        public readonly Dictionary<string, string> Saved = new Dictionary<string, string>();
+    }
+}
