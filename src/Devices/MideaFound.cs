@@ -1,0 +1,74 @@
+/*
+ * One discovery reply. Version 2 replies are a 0x5A 0x5A packet, version 3 replies the same
+ * packet inside a 0x83 0x70 envelope. The decrypted payload holds the address (reversed), the
+ * TCP port (little-endian, 4 bytes), a 32-byte serial, the SSID (length byte + text) and the
+ * appliance type.
+ */
+using System;
+using System.Linq;
+using System.Net;
+using System.Text;
+
+namespace SOLNOTEC.Devices
+{
+	public class MideaFound
+	{
+		public long id;
+		public string address;
+		public int port;
+		public int version;
+		public int type;
+		public string serial;
+		public string ssid;
+
+		public static MideaFound decode(IPEndPoint from, byte[] data)
+		{
+			try
+			{
+				int version = 2;
+				if (data.Length > 2 && data[0] == 0x83 && data[1] == 0x70)
+				{
+					int type;
+					data = MideaProtocol.unv3(data, null, out type);
+					version = 3;
+				}
+				byte[] p = MideaProtocol.unpacket(data);
+				if (p.Length < 42 || p.Length < 42 + p[40])
+					return (null);
+				MideaFound f = new MideaFound();
+				f.id = MideaProtocol.packetId(data);
+				f.address = from.Address.ToString();
+				f.port = BitConverter.ToInt32(p, 4);
+				f.serial = Encoding.ASCII.GetString(p, 8, 32).TrimEnd('\0');
+				f.ssid = Encoding.ASCII.GetString(p, 41, p[40]);
+				f.type = p[41 + p[40]];
+				f.version = version;
+				return (f);
+			}
+			catch (Exception)
+			{
+				return (null);
+			}
+		}
+
+		// The unit's side of decode.
+		public byte[] encode()
+		{
+			byte[] s = Encoding.ASCII.GetBytes(ssid ?? string.Empty);
+			byte[] p = new byte[42 + s.Length];
+			IPAddress.Parse(address).GetAddressBytes().Reverse().ToArray().CopyTo(p, 0);
+			BitConverter.GetBytes(port).CopyTo(p, 4);
+			Encoding.ASCII.GetBytes(serial ?? string.Empty).Take(32).ToArray().CopyTo(p, 8);
+			p[40] = (byte)s.Length;
+			s.CopyTo(p, 41);
+			p[41 + s.Length] = (byte)type;
+			byte[] packet = MideaProtocol.packet(id, p);
+			return (version == 3 ? MideaProtocol.v3(0, packet, null, 0) : packet);
+		}
+
+		public override string ToString()
+		{
+			return ($"{id} {address}:{port} v{version} type {type:X2} serial {serial} ssid {ssid}");
+		}
+	}
+}
