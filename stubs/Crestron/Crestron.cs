@@ -64,15 +64,6 @@ namespace Crestron.DeviceDrivers.SDK
 
 namespace Crestron.DeviceDrivers.SDK.EntityModel
 {
-    public enum DeviceUxCategory
-    {
-        Other,
-        Sensor,
-        Thermostat,
-        Light,
-        Appliance
-    }
-
     /// <summary>Errors reported per setup field by an apply, keyed by field.</summary>
     public class ConfigurationItemErrors : Dictionary<string, string>
     {
