@@ -28,8 +28,6 @@ namespace Crestron.SimplSharp
     }
 }
 
-namespace Crestron.SimplSharp.Reflection { }
-namespace Crestron.SimplSharpPro.UI { }
 namespace Crestron.DeviceDrivers.EntityModel { }
 
 namespace Crestron.DeviceDrivers.EntityModel.Data
@@ -64,6 +62,8 @@ namespace Crestron.DeviceDrivers.SDK
 
 namespace Crestron.DeviceDrivers.SDK.EntityModel
 {
+    using Crestron.DeviceDrivers.EntityModel.Data;
+
     /// <summary>Errors reported per setup field by an apply, keyed by field.</summary>
     public class ConfigurationItemErrors : Dictionary<string, string>
     {

@@ -3,13 +3,9 @@
  * and switches modes, logging each call through the console callback.
  */
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.Reflection;
-using Crestron.SimplSharpPro.UI;
 
 using SOLNOTEC.BaseClass;
-using SOLNOTEC.SDK.Driver;
 using SOLNOTEC.SDK.Extension;
-using SOLNOTEC.SDK.Utility;
 
 namespace SOLNOTEC.SDK.Device
 {

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Device;
+using SOLNOTEC.SDK.Definitions;
 using Crestron.DeviceDrivers.EntityModel.Data;
 
 namespace SOLNOTEC.SDK.Platform
@@ -26,6 +27,29 @@ namespace SOLNOTEC.SDK.Platform
         /// been applied.
         /// </summary>
         public Action<CPLLCSDKPairedAppliance> onApplied;
+
+        // Constructor
+        public CPLLCSDKPairedAppliance(CPLLCSDKPlatform owner, SOLNOTECApplianceDevice device, bool testing = false)
+            : base(owner, device.ID)
+        {
+            Device = device;
+            setDevice(device);
+            Base = this;
+            Entity = this;
+            disposeWrapper = disposeCommon;
+            _module = SOLNOTECVariables.behindAppliances;
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = DeviceUxCategory.Appliance;
+            Settings.isDevice = true;
+            setCommon(new CPLLCSDKDeviceAppliance(Base, getDevice()));
+        }
+
+        // Dispose
+        private void disposeCommon()
+        {
+            getCommon()?.Dispose();
+        }
 
         // Device
         private SOLNOTECApplianceDevice getDevice() => applianceDevice;

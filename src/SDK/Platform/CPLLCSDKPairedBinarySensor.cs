@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Device;
+using SOLNOTEC.SDK.Definitions;
 using SOLNOTEC.Support;
 using Crestron.DeviceDrivers.EntityModel.Data;
 
@@ -23,6 +24,29 @@ namespace SOLNOTEC.SDK.Platform
         private CPLLCSDKDeviceRelay sdkRelay;
 
         public Action<CPLLCSDKPairedBinarySensor> onApplied;
+
+        // Constructor
+        public CPLLCSDKPairedBinarySensor(CPLLCSDKPlatform owner, SOLNOTECRelayDevice device, bool testing = false)
+            : base(owner, device.ID)
+        {
+            Device = device;
+            setDevice(device);
+            Base = this;
+            Entity = this;
+            disposeWrapper = disposeCommon;
+            _module = SOLNOTECVariables.binarySensor;
+            isTesting = testing;
+            Settings.isTesting = testing;
+            UxCategory = DeviceUxCategory.Sensor;
+            Settings.isDevice = true;
+            setCommon(new CPLLCSDKDeviceRelay(Base, getDevice()));
+        }
+
+        // Dispose
+        private void disposeCommon()
+        {
+            getCommon()?.Dispose();
+        }
 
         // Device
         private SOLNOTECRelayDevice getDevice() => relayDevice;

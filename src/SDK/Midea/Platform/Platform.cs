@@ -17,7 +17,6 @@ using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
 using SOLNOTEC.License;
 using SOLNOTEC.SDK.Platform;
-using SOLNOTEC.SDK.Platform.Interfaces;
 using Newtonsoft.Json;
 using static SOLNOTEC.Support.SOLNOTECUdp;
 
@@ -201,7 +200,7 @@ namespace SOLNOTEC.SDK.Midea.Platform
             try
             {
                 midea.pollingSeconds = pollingSeconds;
-                midea.displayLight = model == SOLNOTECVariables.off ? true : model == SOLNOTECVariables.on ? (bool?)false : null;
+                midea.displayLight = model == SOLNOTECVariables.off ? false : model == SOLNOTECVariables.on ? (bool?)true : null;
                 midea.account = account;
                 midea.password = password;
                 // Saved keys are loaded before Link, so midea starts with every key stored so far.
