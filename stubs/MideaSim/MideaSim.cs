@@ -27,7 +27,7 @@ namespace MideaSim
 		public int version = 2;
 		public byte[] token;
 		public byte[] key;
-		public MideaState state = new MideaState { indoor = 23, outdoor = 30 };
+		public MideaState state = new MideaState { power = true, indoor = 23, outdoor = 30 };
 		public Action<string> log = Console.WriteLine;
 		private TcpListener listener;
 
