@@ -7,7 +7,9 @@
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
@@ -17,16 +19,25 @@ using SOLNOTEC.SDK.Platform;
 
 public static class Example
 {
+    private const string savedFile = "example-saved.json";
+
     public static void Main(string[] args)
     {
         Dictionary<string, DriverEntityValue?> values = new Dictionary<string, DriverEntityValue?>
         {
             [SOLNOTECVariables.propAddress] = new DriverEntityValue(args.Length > 0 ? args[0] : string.Empty),
+            [SOLNOTECVariables.propPolling] = new DriverEntityValue("30"),
+            [SOLNOTECVariables.propModel] = new DriverEntityValue(SOLNOTECVariables.none),
+            [SOLNOTECVariables.propTempScale] = new DriverEntityValue(SOLNOTECVariables.celsius),
             [SOLNOTECVariables.propAccount] = new DriverEntityValue(args.Length > 2 ? args[1] : string.Empty),
             [SOLNOTECVariables.propPassword] = new DriverEntityValue(args.Length > 2 ? args[2] : string.Empty),
         };
         using (Platform platform = new Platform(new DriverControllerCreationArgs(), new DriverImplementationResources()))
         {
+            // Saved values (the units' keys) live in a file, so they survive a restart.
+            if (File.Exists(savedFile))
+                foreach (KeyValuePair<string, string> kv in JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(savedFile)))
+                    platform.ConfigurationController.Saved[kv.Key] = kv.Value;
             ConfigurationItemErrors errors = platform.ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction.Apply, CPLLCSDKPlatform.cLinkStep, values);
             foreach (KeyValuePair<string, string> e in errors)
                 Console.WriteLine($"error {e.Key}: {e.Value}");
@@ -52,6 +63,7 @@ public static class Example
                 System.Threading.Thread.Sleep(w[0] == "sync" || w[0] == "display" ? 3000 : 1500);
                 print(platform);
             }
+            File.WriteAllText(savedFile, JsonConvert.SerializeObject(platform.ConfigurationController.Saved));
         }
     }
 

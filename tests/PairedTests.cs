@@ -81,5 +81,12 @@ public class PairedTests
         Assert.Equal("Party", Prop<string>(l, "Actions"));
         l.press(0);
         Assert.Equal(new[] { "Party", "p" }, got);
+
+        SOLNOTECListButtonsDevice m = new SOLNOTECListButtonsDevice { ID = "l2", Name = "Modes" };
+        h.pair(m, () => new CPLLCSDKPairedButtonList(h, m, SOLNOTECVariables.coverScreen, null, "Mode", 10, false, new[] { new[] { "Cool" }, new[] { "Heat" } }));
+        CPLLCSDKPairedButtonList modes = (CPLLCSDKPairedButtonList)h.Paired["l2"];
+        modes.press(1);
+        modes.press(0);
+        Assert.Equal("Cool", Prop<string>(modes, "Current"));
     }
 }

@@ -167,11 +167,13 @@ namespace SOLNOTEC.Support
 		}
 	}
 
-	// Hands each logged line to displayMessage while started.
+	// While started, hands each line with its time to displayMessage and appends it to file.
 	public class SOLNOTECLogger
 	{
 		public Action<string> displayMessage;
+		public string file = Path.Combine(Path.GetTempPath(), "SOLNOTEC.SDK.log");
 		private volatile bool started;
+		private readonly object gFile = new object();
 
 		public void Start()
 		{
@@ -185,8 +187,19 @@ namespace SOLNOTEC.Support
 
 		public void Log(string message)
 		{
-			if (started)
-				displayMessage?.Invoke(message);
+			if (!started)
+				return;
+			string line = DateTime.Now.ToString("HH:mm:ss.fff ") + message;
+			displayMessage?.Invoke(line);
+			try
+			{
+				lock (gFile)
+					if (file != null)
+						File.AppendAllText(file, line + Environment.NewLine);
+			}
+			catch (IOException)
+			{
+			}
 		}
 	}
 

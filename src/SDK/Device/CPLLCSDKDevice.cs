@@ -215,6 +215,8 @@ namespace SOLNOTEC.SDK.Device
 		{
 			base.updateUI();
 			property("Pressed", _list.pressed);
+			if (_list is CPLLCSDKExtensionUIListInterlock interlock)
+				property("Current", interlock.Current ?? string.Empty);
 		}
 	}
 }

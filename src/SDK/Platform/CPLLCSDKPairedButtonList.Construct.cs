@@ -1,6 +1,6 @@
 /*
- * The full constructor of CPLLCSDKPairedButtonList: settings first, then the list helper with
- * its first items.
+ * The full constructor of CPLLCSDKPairedButtonList: settings first, then the list helper (an
+ * interlock list when one is named) with its first items.
  */
 using System.Collections.Generic;
 using SOLNOTEC.BaseClass;
@@ -12,7 +12,7 @@ namespace SOLNOTEC.SDK.Platform
     public partial class CPLLCSDKPairedButtonList
     {
         public CPLLCSDKPairedButtonList(CPLLCSDKPlatform owner, SOLNOTECListButtonsDevice device, string cover,
-            string item, IEnumerable<string[]> first, int number, bool testing, string icon)
+            string item, string interlock, int number, bool testing, IEnumerable<string[]> first)
             : base(owner, device.ID)
         {
             Device = device;
@@ -26,7 +26,10 @@ namespace SOLNOTEC.SDK.Platform
             Settings.ui = cover;
             Settings.isDevice = true;
             Settings.coverType = string.IsNullOrEmpty(device.coverType) ? cover : device.coverType;
-            setCommon(new CPLLCSDKDeviceButtonList(Base, device, item ?? device.Name, number));
+            // With an interlock name the list keeps one entry current, as a mode chooser does.
+            setCommon(interlock != null
+                ? new CPLLCSDKDeviceListInterlock(Base, device, interlock, number)
+                : new CPLLCSDKDeviceButtonList(Base, device, item ?? device.Name, number));
             disposeWrapper = () => getCommon()?.Dispose();
             if (first != null)
                 setItems(first);
