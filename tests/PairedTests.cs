@@ -36,12 +36,21 @@ public class PairedTests
         h.pair(r, () => new CPLLCSDKPairedBinarySensor(h, r));
         CPLLCSDKPairedBinarySensor s = (CPLLCSDKPairedBinarySensor)h.Paired["r1"];
         Assert.True(s.deviceEvent("on"));
+        Assert.True(r.isOn);
         Assert.True(Prop<bool>(s, "State"));
         Assert.False(s.deviceEvent("blink"));
         bool applied = false;
         s.onApplied = _ => applied = true;
         Assert.Empty(s.Apply(apply, "page", none));
         Assert.True(applied && s.isDisplayed);
+
+        // The relay seen as a light: a level above zero switches it on.
+        SOLNOTECRelayAsLight light = new SOLNOTECRelayAsLight(r) { I = 40 };
+        light.setI();
+        light.sync();
+        Assert.True(r.isOn && light.isOn && light.I == 1);
+        light.setOff();
+        Assert.False(r.isOn);
 
         // A second report of the id updates the pairing instead of creating another.
         h.pair(new Relay { ID = "r1", Name = "Renamed" }, () => throw new InvalidOperationException());
