@@ -194,13 +194,17 @@ namespace SOLNOTEC.SDK
 			return (fields.TryGetValue(key, out f) ? f.defaultValue : null);
 		}
 
+		private static bool inRange(CPLLCSDKField f, string v, out int n)
+		{
+			return (int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out n) && n >= f.min && n <= f.max);
+		}
+
 		// Out-of-range or unreadable values were refused by validate, so this reads the default then.
 		public int getPollingSeconds()
 		{
 			int n;
 			CPLLCSDKField f = fields[pollingKey];
-			return (int.TryParse(getString(pollingKey), NumberStyles.Integer, CultureInfo.InvariantCulture, out n) && n >= f.min && n <= f.max
-				? n : int.Parse(f.defaultValue, CultureInfo.InvariantCulture));
+			return (inRange(f, getString(pollingKey), out n) ? n : int.Parse(f.defaultValue, CultureInfo.InvariantCulture));
 		}
 
 		public string getSaved(string key, string defaultValue)
@@ -225,7 +229,7 @@ namespace SOLNOTEC.SDK
 			{
 				string v = getString(f.key);
 				int n;
-				if (f.key == pollingKey && !(int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out n) && n >= f.min && n <= f.max))
+				if (f.key == pollingKey && !inRange(f, v, out n))
 					errors[f.key] = $"{f.label} must be {f.min} to {f.max}";
 				else if (f.choices != null && !f.choices.Contains(v))
 					errors[f.key] = $"{f.label} must be one of {string.Join(", ", f.choices)}";

@@ -25,7 +25,8 @@ namespace SOLNOTEC.SDK.Device
 			@base = device;
 		}
 
-		protected void property<T>(string name, T value)
+		// Sets the owner's property, creating it on first use.
+		public void property<T>(string name, T value)
 		{
 			object p;
 			if (owner.Properties.TryGetValue(name, out p) && p is SOLNOTECProperty<T> typed)

@@ -163,18 +163,18 @@ namespace SOLNOTEC.SDK.Platform
 		// The first report of an id creates and links its extension; later ones update it.
 		protected void pairDevice(SOLNOTECBaseDevice device, Func<CPLLCSDKPlatformExtension> create)
 		{
-			CPLLCSDKPlatformExtension e;
+			CPLLCSDKPlatformExtension e = null;
 			lock (Paired)
-			{
-				if (Paired.TryGetValue(device.ID, out e))
+				if (!Paired.ContainsKey(device.ID))
 				{
-					e.updateDevice(device);
-					e.onUpdate();
-					return;
+					e = create();
+					e.Owner = this;
+					Paired[device.ID] = e;
 				}
-				e = create();
-				e.Owner = this;
-				Paired[device.ID] = e;
+			if (e == null)
+			{
+				onUpdate(device);
+				return;
 			}
 			e.Link();
 			e.onInitialize();

@@ -51,23 +51,15 @@ namespace SOLNOTEC.SDK.Midea.Platform
         public override void onUpdate()
         {
             common.updateUI();
-            set("Mode", unit.currentMode);
-            set("Power", unit.isOn);
-            set("Fan", unit.currentFanMode);
-            set("Swing", unit.currentSwing);
-            set("Preset", unit.currentSmart);
-            set("SetPoint", unit.cool.value);
-            set("Scale", unit.isCentigrade ? "C" : "F");
-            set("CurrentTemp", unit.hasCurrentTemp ? unit.currentTemp.ToString(CultureInfo.InvariantCulture) : string.Empty);
-            set("Display", unit.displayLight);
-        }
-
-        private void set<T>(string name, T value)
-        {
-            if (Properties.TryGetValue(name, out object p) && p is SOLNOTECProperty<T> typed)
-                typed.Value = value;
-            else
-                Properties[name] = new SOLNOTECProperty<T>(this, name, null, null, null, null, true, false, false, null, null, null, null, name) { Value = value };
+            common.property("Mode", unit.currentMode);
+            common.property("Power", unit.isOn);
+            common.property("Fan", unit.currentFanMode);
+            common.property("Swing", unit.currentSwing);
+            common.property("Preset", unit.currentSmart);
+            common.property("SetPoint", unit.cool.value);
+            common.property("Scale", unit.isCentigrade ? "C" : "F");
+            common.property("CurrentTemp", unit.hasCurrentTemp ? unit.currentTemp.ToString(CultureInfo.InvariantCulture) : string.Empty);
+            common.property("Display", unit.displayLight);
         }
 
         // One host command: name and its value as text; false when the command is unknown.
