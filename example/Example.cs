@@ -76,7 +76,6 @@ public static class Example
             int i = 0;
             foreach (CPLLCSDKPlatformExtension e in platform.Paired.Values)
             {
-                e.onUpdate();
                 Console.WriteLine($"[{i++}] {e}");
                 Console.WriteLine("    " + string.Join(", ", e.Properties.Values));
                 if (e is CPLLCSDKMidea m)

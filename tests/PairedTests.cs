@@ -88,6 +88,7 @@ public class PairedTests
         l.setItems(new[] { new[] { "Party", "p" } });
         Assert.Equal(2, l.definitionChanges);
         Assert.Equal("Party", Prop<string>(l, "Actions"));
+        Assert.False(l.Events.ContainsKey("pressed1"));
         l.press(0);
         Assert.Equal(new[] { "Party", "p" }, got);
 

@@ -9,6 +9,7 @@ using Crestron.DeviceDrivers.SDK.EntityModel;
 using MideaSim;
 using Newtonsoft.Json;
 using SOLNOTEC.BaseClass;
+using SOLNOTEC.SDK;
 using SOLNOTEC.SDK.Midea.Platform;
 using SOLNOTEC.SDK.Platform;
 using Xunit;
@@ -61,6 +62,27 @@ public class PlatformTests
             Assert.True(first.command("mode", "Dry"));
             Assert.False(first.command("colour", "red"));
             Assert.True(DriverTests.Wait(() => sim.units[0].state.power && sim.units[0].state.mode == 3));
+        }
+        finally
+        {
+            sim.Stop();
+        }
+    }
+
+    [Fact]
+    public void PollThatChangesOnlyTheFanReachesThePairedUnit()
+    {
+        Sim sim = DriverTests.Start("--unit", "1001");
+        try
+        {
+            using Platform p = new Platform(new DriverControllerCreationArgs(), new DriverImplementationResources());
+            Assert.Empty(Apply(p, "127.0.0.1"));
+            Assert.True(p.waitLinked(30000));
+            CPLLCSDKMidea unit = (CPLLCSDKMidea)p.Paired["1001"];
+            Assert.Equal("Auto", ((SOLNOTECProperty<string>)unit.Properties["Fan"]).Value);
+            sim.units[0].state.fan = 40;
+            Assert.True(unit.command("sync", string.Empty));
+            Assert.True(DriverTests.Wait(() => ((SOLNOTECProperty<string>)unit.Properties["Fan"]).Value == "Low"));
         }
         finally
         {

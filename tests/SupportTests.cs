@@ -102,7 +102,7 @@ public class SupportTests
     private static CPLLCSDKPlatformExtension Owner() => new CPLLCSDKPlatformExtension(null, "x");
 
     [Fact]
-    public void BatteryReporterClampsAndRaisesLowOnce()
+    public void BatteryReporterClampsAndRaisesLowOnceAnEpisode()
     {
         CPLLCSDKPlatformExtension owner = Owner();
         SOLNOTECRelayDevice r = new SOLNOTECRelayDevice { hasBatteryLevel = true, batteryLevelReported = true, batteryLevel = 130 };
@@ -111,14 +111,21 @@ public class SupportTests
         b.RegisterProperties();
         Assert.Equal(100L, ((SOLNOTECProperty<long>)owner.Properties["BatteryLevel"]).Value);
         Assert.Equal(", Battery: 100%", b.BuildBatteryStatus());
-        SOLNOTECChangeEvent low = (SOLNOTECChangeEvent)owner.Events["BatteryLowEvent"];
+        int raised = 0;
+        ((SOLNOTECChangeEvent)owner.Events["BatteryLowEvent"]).onRaised = _ => raised++;
         r.batteryLevel = 15;
         b.UpdateProperties(true);
         r.batteryLevel = -5;
         b.UpdateProperties(true);
         Assert.Equal(0L, ((SOLNOTECProperty<long>)owner.Properties["BatteryLevel"]).Value);
         Assert.True(((SOLNOTECProperty<bool>)owner.Properties["BatteryLow"]).Value);
-        Assert.Equal(1, low.raised);
+        Assert.Equal(1, raised);
+        // A second low episode, after the level recovered, raises again.
+        r.batteryLevel = 80;
+        b.UpdateProperties(true);
+        r.batteryLevel = 10;
+        b.UpdateProperties(true);
+        Assert.Equal(2, raised);
         r.batteryLevelReported = false;
         Assert.Equal(", Battery: unknown", b.BuildBatteryStatus());
     }
@@ -137,13 +144,20 @@ public class SupportTests
         owner.methods.controller.Values["t"] = new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue("25");
         owner.methods.controller.Values["u"] = new Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue("25");
         SensorBinding.CreateChangeEvents(all, (k, t, r, d) => new SOLNOTECChangeEvent(owner, k, t, r, d), null);
+        int ups = 0, downs = 0;
+        up.changeEvent.onRaised = _ => ups++;
+        down.changeEvent.onRaised = _ => downs++;
         SensorBinding.ReloadValues(owner, all, null);
         SensorBinding.UpdateThresholdEvents(all, null);
-        Assert.Equal(1, up.changeEvent.raised);
-        Assert.Equal(0, down.changeEvent.raised);
+        Assert.Equal(1, ups);
+        Assert.Equal(0, downs);
         level = 20;
         SensorBinding.UpdateThresholdEvents(all, null);
-        Assert.Equal(1, down.changeEvent.raised);
+        Assert.Equal(1, downs);
+        // Crossing back above the threshold raises again, without a Reset.
+        level = 27;
+        SensorBinding.UpdateThresholdEvents(all, null);
+        Assert.Equal(2, ups);
         Assert.Null(SensorBinding.ParseDouble("1,5"));
     }
 }

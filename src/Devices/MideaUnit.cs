@@ -223,7 +223,7 @@ namespace SOLNOTEC.Devices
     /// </summary>
     public override string ToString()
     {
-      return string.Format("{0}, Mode{{{1}, {2}, In={3}, Out={4}}}", (object) base.ToString(), (object) this.currentMode, this.isCentigrade ? (object) "C" : (object) "F", (object) this.cool.value, (object) this.currentTemp, (object) this.currentFanMode, (object) this.currentSwing, (object) this.currentSmart, this.displayLight ? (object) "On" : (object) "Off", (object) this.isAvailable);
+      return string.Format("{0}, Mode{{{1}, {2}, In={3}, Out={4}, Fan={5}, Swing={6}, Preset={7}, Light={8}, Available={9}}}", (object) base.ToString(), (object) this.currentMode, this.isCentigrade ? (object) "C" : (object) "F", (object) this.cool.value, (object) this.currentTemp, (object) this.currentFanMode, (object) this.currentSwing, (object) this.currentSmart, this.displayLight ? (object) "On" : (object) "Off", (object) this.isAvailable);
     }
 
     /// <summary>

@@ -66,7 +66,7 @@ namespace SOLNOTEC.SDK
 		}
 	}
 
-	// Raises once when its condition turns true; Reset arms it again.
+	// Raises once each time its condition turns true; it re-arms when the condition turns false, or on Reset.
 	public class SOLNOTECChangeEvent
 	{
 		public readonly string key;
@@ -76,7 +76,6 @@ namespace SOLNOTEC.SDK
 		public Action<string> onConsole;
 		public Action<string, Exception> onException;
 		public Action<SOLNOTECChangeEvent> onRaised;
-		public int raised;
 		private bool armed = true;
 
 		public SOLNOTECChangeEvent(ICPLLCOwner owner, string key, string title, string resetKey, string description)
@@ -91,10 +90,14 @@ namespace SOLNOTEC.SDK
 		public void Update(bool condition)
 		{
 			onConsole?.Invoke($"event {key} update {condition} armed={armed}");
-			if (!condition || !armed)
+			if (!condition)
+			{
+				armed = true;
+				return;
+			}
+			if (!armed)
 				return;
 			armed = false;
-			raised++;
 			try
 			{
 				onRaised?.Invoke(this);

@@ -205,6 +205,9 @@ namespace SOLNOTEC.SDK.Device
 		{
 			for (int i = 0; i < _list.labels.Count; i++)
 				owner.Events[$"pressed{i}"] = _list.labels[i];
+			int extra = _list.labels.Count;
+			while (owner.Events.Remove($"pressed{extra}"))
+				extra++;
 		}
 
 		public void handleInitialization()

@@ -169,6 +169,7 @@ namespace SOLNOTEC.SDK.Platform
 				{
 					e = create();
 					e.Owner = this;
+					e.onConsole = text => onConsole?.Invoke(text);
 					Paired[device.ID] = e;
 				}
 			if (e == null)
