@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using MideaSim;
-using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
 using Xunit;
 
@@ -30,36 +29,6 @@ public class DriverTests
         for (int i = 0; i < ms / 50 && !done(); i++)
             Thread.Sleep(50);
         return done();
-    }
-
-    [Fact]
-    public void LinkFindsV2AndCachedKeyV3UnitsAndSetsState()
-    {
-        Sim sim = Start("--unit", "1001", "--unit", "2002", "--v3", "--token", Hex(Token), "--key", Hex(Key));
-        try
-        {
-            using SOLNOTECMidea midea = new SOLNOTECMidea();
-            List<SOLNOTECBaseDevice> added = new List<SOLNOTECBaseDevice>();
-            midea.onAdd = added.Add;
-            midea.setKeys(new Dictionary<string, string> { ["2002"] = Hex(Token) + ":" + Hex(Key) });
-            midea.Link("127.0.0.1", true);
-
-            Assert.Equal(new[] { "1001", "2002" }, added.Select(d => d.ID).OrderBy(i => i));
-            MideaUnit v3 = midea.units.Single(u => u.ID == "2002");
-            Assert.True(v3.capabilities.answered);
-            Assert.True(v3.capabilities.turbo);       // second capabilities page
-            Assert.Equal(23, v3.currentTemp);
-
-            v3.sendModeCommand("Heat, Cool");
-            v3.setCoolTemp(21.5);
-            SimUnit unit = sim.units.Single(u => u.id == 2002);
-            Assert.True(Wait(() => unit.state.power && unit.state.mode == 4 && unit.state.target == 21.5));
-            Assert.Equal("Heat, Cool", v3.currentMode);
-        }
-        finally
-        {
-            sim.Stop();
-        }
     }
 
     [Fact]

@@ -50,6 +50,7 @@ public class PlatformTests
             Assert.True(p.waitLinked(30000));
             Assert.Equal(new[] { "1001", "2002" }, p.Paired.Keys.OrderBy(k => k));
             Assert.All(p.Paired.Values, e => Assert.IsType<CPLLCSDKMidea>(e));
+            Assert.True(((CPLLCSDKMidea)p.Paired["2002"]).Unit.capabilities.turbo);   // second capabilities page
             // Display "Off" keeps the panel light off.
             Assert.True(DriverTests.Wait(() => sim.units.All(u => !u.state.display)));
 

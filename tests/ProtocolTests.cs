@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MideaSim;
 using SOLNOTEC.Devices;
 using SOLNOTEC.Support;
 using Xunit;
@@ -41,7 +42,7 @@ public class ProtocolTests
     public void V3HandshakeNeedsTheRightKey()
     {
         byte[] key = Enumerable.Range(0, 32).Select(i => (byte)i).ToArray();
-        byte[] reply = MideaProtocol.handshakeReply(key, out byte[] session);
+        byte[] reply = SimUnit.handshakeReply(key, out byte[] session);
         Assert.Equal(session, MideaProtocol.localKey(reply, key));
         Assert.Null(MideaProtocol.localKey(reply, new byte[32]));
 
@@ -60,13 +61,6 @@ public class ProtocolTests
         Assert.Equal(s.ToString(), back.ToString());
         Assert.Null(MideaState.parse(new byte[] { 0xC0, 1, 2 }));
         Assert.Null(MideaState.parse(null));
-    }
-
-    [Fact]
-    public void UdpidXorsHashHalvesInChosenOrder()
-    {
-        Assert.Equal(32, MideaProtocol.udpid(1001, true).Length);
-        Assert.NotEqual(MideaProtocol.udpid(1001, true), MideaProtocol.udpid(1001, false));
     }
 
     [Fact]

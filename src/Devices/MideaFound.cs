@@ -5,7 +5,6 @@
  * appliance type.
  */
 using System;
-using System.Linq;
 using System.Net;
 using System.Text;
 
@@ -49,21 +48,6 @@ namespace SOLNOTEC.Devices
 			{
 				return (null);
 			}
-		}
-
-		// The unit's side of decode.
-		public byte[] encode()
-		{
-			byte[] s = Encoding.ASCII.GetBytes(ssid ?? string.Empty);
-			byte[] p = new byte[42 + s.Length];
-			IPAddress.Parse(address).GetAddressBytes().Reverse().ToArray().CopyTo(p, 0);
-			BitConverter.GetBytes(port).CopyTo(p, 4);
-			Encoding.ASCII.GetBytes(serial ?? string.Empty).Take(32).ToArray().CopyTo(p, 8);
-			p[40] = (byte)s.Length;
-			s.CopyTo(p, 41);
-			p[41 + s.Length] = (byte)type;
-			byte[] packet = MideaProtocol.packet(id, p);
-			return (version == 3 ? MideaProtocol.v3(0, packet, null, 0) : packet);
 		}
 
 		public override string ToString()

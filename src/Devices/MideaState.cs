@@ -63,10 +63,10 @@ namespace SOLNOTEC.Devices
 			return (b == 0xFF ? (int?)null : (b - 50) / 2);
 		}
 
-		// Reads a 0xC0 reply or a 0x40 set body (with its CRC-8); null when it is too short.
+		// Reads a 0xC0 reply (with its CRC-8); null when it is too short or of another kind.
 		public static MideaState parse(byte[] b)
 		{
-			if (b == null || b.Length < cLength || (b[0] != MideaProtocol.cRespState && b[0] != 0x40))
+			if (b == null || b.Length < cLength || b[0] != MideaProtocol.cRespState)
 				return (null);
 			MideaState s = new MideaState();
 			s.power = (b[1] & 0x01) != 0;

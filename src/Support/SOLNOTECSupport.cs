@@ -167,13 +167,11 @@ namespace SOLNOTEC.Support
 		}
 	}
 
-	// While started, hands each line with its time to displayMessage and appends it to file.
+	// While started, hands each line with its time to displayMessage (the console).
 	public class SOLNOTECLogger
 	{
 		public Action<string> displayMessage;
-		public string file = Path.Combine(Path.GetTempPath(), "SOLNOTEC.SDK.log");
 		private volatile bool started;
-		private readonly object gFile = new object();
 
 		public void Start()
 		{
@@ -189,17 +187,7 @@ namespace SOLNOTEC.Support
 		{
 			if (!started)
 				return;
-			string line = DateTime.Now.ToString("HH:mm:ss.fff ") + message;
-			displayMessage?.Invoke(line);
-			try
-			{
-				lock (gFile)
-					if (file != null)
-						File.AppendAllText(file, line + Environment.NewLine);
-			}
-			catch (IOException)
-			{
-			}
+			displayMessage?.Invoke(DateTime.Now.ToString("HH:mm:ss.fff ") + message);
 		}
 	}
 

@@ -30,21 +30,11 @@ namespace SOLNOTEC.Support
 			get { return (client != null && client.Connected && stream != null); }
 		}
 
-		// wait: when true the connect is awaited here, otherwise it runs in the background.
+		// Connects and waits for the connect; wait is always true here (the driver's only call).
 		public bool Link(string host, int port, bool wait)
 		{
 			this.host = host;
 			this.port = port;
-			if (!wait)
-			{
-				ThreadPool.QueueUserWorkItem(_ => connect());
-				return (true);
-			}
-			return (connect());
-		}
-
-		private bool connect()
-		{
 			lock (gLink)
 			{
 				if (disposed)
@@ -96,8 +86,6 @@ namespace SOLNOTEC.Support
 				return;
 			stream = null;
 			onDisconnected?.Invoke();
-			if (autoReconnect && !disposed)
-				connect();
 		}
 
 		public bool TxSend(byte[] data)

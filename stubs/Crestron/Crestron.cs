@@ -10,11 +10,9 @@ namespace Crestron.SimplSharp
         /// <summary>Name of the environment variable holding the host's "version" reply.</summary>
         public const string VersionVariable = "CRESTRON_VERSION_REPLY";
 
-        public static Action<string> output = Console.WriteLine;
-
         public static void PrintLine(string text)
         {
-            output?.Invoke(text);
+            Console.WriteLine(text);
         }
 
         // Only "version" is known: it answers with the text of VersionVariable, false and empty
@@ -28,8 +26,6 @@ namespace Crestron.SimplSharp
     }
 }
 
-namespace Crestron.DeviceDrivers.EntityModel { }
-
 namespace Crestron.DeviceDrivers.EntityModel.Data
 {
     public struct DriverEntityValue
@@ -41,9 +37,6 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
 
     public class DriverEntityValueRange
     {
-        public double Min;
-        public double Max;
-        public double Step;
     }
 }
 
@@ -52,7 +45,6 @@ namespace Crestron.DeviceDrivers.SDK
     /// <summary>What the host hands a driver when it creates it.</summary>
     public class DriverControllerCreationArgs
     {
-        public string Id = "driver";
     }
 
     public class DriverImplementationResources
@@ -74,9 +66,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     {
         public enum ApplyConfigurationAction
         {
-            Apply,
-            Validate,
-            Cancel
+            Apply
         }
 
         public readonly Dictionary<string, DriverEntityValue?> Values = new Dictionary<string, DriverEntityValue?>();

@@ -104,7 +104,7 @@ namespace MideaSim
 				byte[] t = MideaProtocol.unv3(p, null, out type);
 				byte[] reply;
 				if (token != null && t.SequenceEqual(token))
-					reply = MideaProtocol.handshakeReply(key, out session);
+					reply = handshakeReply(key, out session);
 				else
 				{
 					log($"unit {id} handshake with an unknown token");
@@ -149,7 +149,10 @@ namespace MideaSim
 				}
 				else if (body[0] == 0x40)
 				{
-					MideaState s = MideaState.parse(body);
+					// A set body has the reply's layout under another kind byte.
+					byte[] b = (byte[])body.Clone();
+					b[0] = MideaProtocol.cRespState;
+					MideaState s = MideaState.parse(b);
 					s.indoor = state.indoor;
 					s.outdoor = state.outdoor;
 					s.display = state.display;
@@ -163,9 +166,33 @@ namespace MideaSim
 			return (MideaProtocol.packet(id, MideaProtocol.frame(MideaProtocol.cMsgQuery, reply)));
 		}
 
-		public MideaFound found()
+		// The handshake reply: a fresh random half, AES-CBC encrypted under the key (zero IV), then
+		// its SHA-256; the session key is that half XORed with the key.
+		public static byte[] handshakeReply(byte[] key, out byte[] session)
 		{
-			return (new MideaFound { id = id, address = IPAddress.Loopback.ToString(), port = port, version = version, type = MideaProtocol.cApplianceAC, serial = "SIM" + id, ssid = "net_" + (id % 65536).ToString("x4") });
+			byte[] plain = RandomNumberGenerator.GetBytes(32);
+			session = plain.Select((b, i) => (byte)(b ^ key[i])).ToArray();
+			using (Aes a = Aes.Create())
+			{
+				a.Key = key;
+				return (a.EncryptCbc(plain, new byte[16], PaddingMode.None).Concat(SHA256.HashData(plain)).ToArray());
+			}
+		}
+
+		// The discovery reply: address (reversed), TCP port, serial, SSID (length byte + text) and
+		// appliance type, in a 0x5A 0x5A packet, inside a 0x83 0x70 envelope for version 3.
+		public byte[] discoveryReply()
+		{
+			byte[] ssid = Encoding.ASCII.GetBytes("net_" + (id % 65536).ToString("x4"));
+			byte[] p = new byte[42 + ssid.Length];
+			IPAddress.Loopback.GetAddressBytes().Reverse().ToArray().CopyTo(p, 0);
+			BitConverter.GetBytes(port).CopyTo(p, 4);
+			Encoding.ASCII.GetBytes("SIM" + id).CopyTo(p, 8);
+			p[40] = (byte)ssid.Length;
+			ssid.CopyTo(p, 41);
+			p[41 + ssid.Length] = MideaProtocol.cApplianceAC;
+			byte[] packet = MideaProtocol.packet(id, p);
+			return (version == 3 ? MideaProtocol.v3(0, packet, null, 0) : packet);
 		}
 	}
 
@@ -229,7 +256,7 @@ namespace MideaSim
 					}
 					foreach (SimUnit u in units)
 					{
-						byte[] r = u.found().encode();
+						byte[] r = u.discoveryReply();
 						c.Send(r, r.Length, from);
 					}
 				}
@@ -325,7 +352,7 @@ namespace MideaSim
 		{
 			Sim sim = FromArgs(args);
 			sim.Start();
-			Console.WriteLine("MideaSim running; Ctrl+C or end of input stops it");
+			Console.WriteLine("MideaSim running; Ctrl+C (or killing it) stops it");
 			using (ManualResetEvent done = new ManualResetEvent(false))
 			{
 				Console.CancelKeyPress += (s, e) => { e.Cancel = true; done.Set(); };
