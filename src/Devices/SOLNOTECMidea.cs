@@ -715,7 +715,7 @@ namespace SOLNOTEC.Devices
 			if (want == null || !u.hasDisplay || !u.isOn || u.displayLight == want.Value ||
 				u.GetPendingCount() >= cDisplayFails)
 				return;
-			worker?.TryEnqueue(() => adjust(u, false));
+			worker?.TryEnqueue(() => adjust(u, true));
 		}
 
 		// ============================================================== commands

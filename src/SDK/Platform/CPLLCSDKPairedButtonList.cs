@@ -28,6 +28,7 @@ namespace SOLNOTEC.SDK.Platform
         /// run on different threads.
         /// </summary>
         private volatile bool isApplied = false;
+        private readonly object applyLock = new object();
 
         // Constructors
         public CPLLCSDKPairedButtonList(CPLLCSDKPlatform owner, SOLNOTECListButtonsDevice device, bool testing = false)
@@ -112,17 +113,20 @@ namespace SOLNOTEC.SDK.Platform
                 if (items == null) return;
                 // ToList copies the sequence into a new list, though the string arrays inside are
                 // still shared with the caller.
-                storeItems(items.ToList());
-                getCommon().setItems(getItems(), null);
-                // Before the first apply, storing the items is enough, because the apply callback
-                // builds attributes, actions and events itself.
-                if (!isApplied) return;
-                getCommon().RetrieveAttributes();
-                getCommon().establishActions();
-                getCommon().establishEvents();
-                getCommon().updateUI();
-                // Signals that the entity's definition changed once the rebuild is done.
-                RaiseDefinitionChangedEvent();
+                lock (applyLock)
+                {
+                    storeItems(items.ToList());
+                    getCommon().setItems(getItems(), null);
+                    // Before the first apply, storing the items is enough, because the apply callback
+                    // builds attributes, actions and events itself.
+                    if (!isApplied) return;
+                    getCommon().RetrieveAttributes();
+                    getCommon().establishActions();
+                    getCommon().establishEvents();
+                    getCommon().updateUI();
+                    // Signals that the entity's definition changed once the rebuild is done.
+                    RaiseDefinitionChangedEvent();
+                }
             }
             catch (Exception ee)
             {
@@ -147,13 +151,16 @@ namespace SOLNOTEC.SDK.Platform
             return applyPaired(getDevice(), action, stepId, values,
                 () =>
                 {
-                    getCommon().RetrieveAttributes();
-                    getCommon().establishActions();
-                    getCommon().establishEvents();
-                    getCommon().handleInitialization();
-                    // Set only after the helper is fully set up, so a setItems call that runs
-                    // before this point stores the items without rebuilding.
-                    isApplied = true;
+                    lock (applyLock)
+                    {
+                        getCommon().RetrieveAttributes();
+                        getCommon().establishActions();
+                        getCommon().establishEvents();
+                        getCommon().handleInitialization();
+                        // Set under applyLock, so a setItems call that runs before the build stores
+                        // the items for it, and one that runs during it waits and then rebuilds.
+                        isApplied = true;
+                    }
                     RaiseDefinitionChangedEvent();
                     onEnd();
                 });
