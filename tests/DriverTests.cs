@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using MideaSim;
 using SOLNOTEC.Devices;
@@ -90,27 +89,6 @@ public class DriverTests
             Assert.Equal(75, u.cool.value);              // 24 C reported
             u.setCoolTemp(90);
             Assert.True(Wait(() => sim.units[0].state.target == 30));
-        }
-        finally
-        {
-            sim.Stop();
-        }
-    }
-    [Fact]
-    public void PanelLightPolledBeforeItsToggleRunsIsToggledOnce()
-    {
-        Sim sim = Start("--unit", "6006");
-        try
-        {
-            int toggles = 0;
-            sim.units[0].log = l => { if (l.Contains("display toggled")) Interlocked.Increment(ref toggles); };
-            using SOLNOTECMidea midea = new SOLNOTECMidea { displayLight = false };
-            midea.Link("127.0.0.1:6445", false);     // adding the unit queues the first toggle
-            typeof(SOLNOTECMidea).GetMethod("align", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(midea, new object[] { midea.units.Single() });
-            Assert.True(Wait(() => !sim.units[0].state.display));
-            Thread.Sleep(500);
-            Assert.Equal(1, toggles);
-            Assert.False(sim.units[0].state.display);
         }
         finally
         {

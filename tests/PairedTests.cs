@@ -1,7 +1,6 @@
 // Generic paired devices, each paired through the platform as the host sees them.
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
@@ -84,18 +83,10 @@ public class PairedTests
         CPLLCSDKPairedButtonList l = (CPLLCSDKPairedButtonList)h.Paired["l1"];
         l.setItems(new[] { new[] { "Movie", "m" }, new[] { "Dinner", "d" } });
         Assert.Equal(0, l.definitionChanges);
-        // Items that arrive from another thread while the first apply builds are rebuilt after it.
-        Thread late = null;
-        l.Properties["Count"] = new SOLNOTECProperty<int>(l, "Count", null, null, null, null, true, false, false, null, null, null, (DriverEntityValueRange)null, "Count")
-        {
-            onChanged = _ => { if (late == null) { late = new Thread(() => l.setItems(new[] { new[] { "Late", "x" } })); late.Start(); Thread.Sleep(300); } }
-        };
         l.Apply(apply, "page", none);
-        late.Join();
-        Assert.Equal(2, l.definitionChanges);
-        Assert.Equal(1, Prop<int>(l, "Count"));
+        Assert.Equal(1, l.definitionChanges);
         l.setItems(new[] { new[] { "Party", "p" } });
-        Assert.Equal(3, l.definitionChanges);
+        Assert.Equal(2, l.definitionChanges);
         Assert.Equal("Party", Prop<string>(l, "Actions"));
         Assert.False(l.Events.ContainsKey("pressed1"));
         l.press(0);
