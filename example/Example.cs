@@ -27,7 +27,7 @@ public static class Example
         {
             [SOLNOTECVariables.propAddress] = new DriverEntityValue(args.Length > 0 ? args[0] : string.Empty),
             [SOLNOTECVariables.propPolling] = new DriverEntityValue("30"),
-            [SOLNOTECVariables.propModel] = new DriverEntityValue(SOLNOTECVariables.none),
+            [SOLNOTECVariables.propDisplay] = new DriverEntityValue(SOLNOTECVariables.none),
             [SOLNOTECVariables.propTempScale] = new DriverEntityValue(SOLNOTECVariables.celsius),
             [SOLNOTECVariables.propAccount] = new DriverEntityValue(args.Length > 2 ? args[1] : string.Empty),
             [SOLNOTECVariables.propPassword] = new DriverEntityValue(args.Length > 2 ? args[2] : string.Empty),

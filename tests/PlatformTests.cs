@@ -22,7 +22,7 @@ public class PlatformTests
             new Dictionary<string, DriverEntityValue?>
             {
                 [SOLNOTECVariables.propAddress] = new DriverEntityValue(address),
-                [SOLNOTECVariables.propModel] = new DriverEntityValue(display),
+                [SOLNOTECVariables.propDisplay] = new DriverEntityValue(display),
             });
     }
 
@@ -33,7 +33,7 @@ public class PlatformTests
         ConfigurationItemErrors e = Apply(p, "127.0.0.1 nowhere");
         Assert.True(e.ContainsKey(SOLNOTECVariables.propAddress));
         Assert.Null(p.linkedKey);
-        Assert.True(Apply(p, "127.0.0.1", "Bright").ContainsKey(SOLNOTECVariables.propModel));
+        Assert.True(Apply(p, "127.0.0.1", "Bright").ContainsKey(SOLNOTECVariables.propDisplay));
         Assert.Null(p.linkedKey);
     }
 
@@ -44,7 +44,7 @@ public class PlatformTests
         try
         {
             using Platform p = new Platform(new DriverControllerCreationArgs(), new DriverImplementationResources());
-            p.gxc().storeSaved(SOLNOTECVariables.propKeys,
+            p.getMethods().storeSaved(SOLNOTECVariables.propKeys,
                 JsonConvert.SerializeObject(new Dictionary<string, string> { ["2002"] = DriverTests.Hex(DriverTests.Token) + ":" + DriverTests.Hex(DriverTests.Key) }), p.ConfigurationController);
             Assert.Empty(Apply(p, "127.0.0.1", SOLNOTECVariables.off));
             Assert.True(p.waitLinked(30000));
@@ -98,7 +98,7 @@ public class PlatformTests
         MethodInfo setKey = typeof(Platform).GetMethod("setKey", BindingFlags.NonPublic | BindingFlags.Instance);
         setKey.Invoke(p, new object[] { "a", "1" });
         setKey.Invoke(p, new object[] { "b", "2" });
-        Dictionary<string, string> saved = JsonConvert.DeserializeObject<Dictionary<string, string>>(p.gxc().getSaved(SOLNOTECVariables.propKeys, null));
+        Dictionary<string, string> saved = JsonConvert.DeserializeObject<Dictionary<string, string>>(p.getMethods().getSaved(SOLNOTECVariables.propKeys, null));
         Assert.Equal("1", saved["a"]);
         Assert.Equal("2", saved["b"]);
     }

@@ -18,9 +18,9 @@ namespace SOLNOTEC.BaseClass
 		public const string propAddressD = "Unit addresses";
 		public const string propAddressK = "IP addresses of the units, separated by spaces or commas; empty to discover by broadcast";
 		public const string propPolling = "polling";
-		public const string propModel = "displayLight";
-		public const string propModelD = "Display light";
-		public const string propModelK = "Keep the panel light as the unit has it, off, or on";
+		public const string propDisplay = "displayLight";
+		public const string propDisplayD = "Display light";
+		public const string propDisplayK = "Keep the panel light as the unit has it, off, or on";
 		public const string propTempScale = "tempScale";
 		public const string propAccount = "account";
 		public const string propAccountD = "Cloud account";
@@ -44,15 +44,15 @@ namespace SOLNOTEC.BaseClass
 		// Modules
 		public const string buttonModule = "Button";
 		public const string buttonsList = "ButtonList";
-		public const string behindAppliances = "Appliance";
+		public const string applianceModule = "Appliance";
 		public const string binarySensor = "BinarySensor";
 
 		// Log lines
 		public const string APPLY = "{0} apply {1} {2}";
 		public const string UPDATE = "{0} link address={1} polling={2} display={3} celsius={4} account={5}";
-		public const string LINK3 = "{0} link {1} testing={2}";
+		public const string LINK = "{0} link {1} testing={2}";
 		public const string linkKeyDrivers = "{0}|{1}|{2}|{3}|{4}|{5}";
-		public const string DISPOSE1 = "Dispose";
+		public const string DISPOSE = "Dispose";
 		public const string HANDLE = "handleDebug";
 		public const string PROPERTIES = "platformProperties";
 		public const string VARIABLES = "platformVariables";

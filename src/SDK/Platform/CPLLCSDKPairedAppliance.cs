@@ -37,7 +37,7 @@ namespace SOLNOTEC.SDK.Platform
             Base = this;
             Entity = this;
             disposeWrapper = disposeCommon;
-            _module = SOLNOTECVariables.behindAppliances;
+            _module = SOLNOTECVariables.applianceModule;
             isTesting = testing;
             Settings.isTesting = testing;
             UxCategory = DeviceUxCategory.Appliance;
@@ -80,7 +80,7 @@ namespace SOLNOTEC.SDK.Platform
         // Link
         public override void Link()
         {
-            onConsole?.Invoke(string.Format(SOLNOTECVariables.LINK3, SOLNOTECVariables.behindAppliances, getDevice().Name,
+            onConsole?.Invoke(string.Format(SOLNOTECVariables.LINK, SOLNOTECVariables.applianceModule, getDevice().Name,
                 isTesting));
 
             _name = getDevice().Name;
@@ -126,7 +126,7 @@ namespace SOLNOTEC.SDK.Platform
         // Alert
         public bool alert(string name)
         {
-            onConsole?.Invoke(SOLNOTECVariables.behindAppliances + getDevice().Name + SOLNOTECVariables.alert + name);
+            onConsole?.Invoke(SOLNOTECVariables.applianceModule + getDevice().Name + SOLNOTECVariables.alert + name);
             // Returns the common object's answer for the named alert.
             return getCommon().alert(name);
         }

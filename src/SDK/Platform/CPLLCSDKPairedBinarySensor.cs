@@ -80,7 +80,7 @@ namespace SOLNOTEC.SDK.Platform
         // Link
         public override void Link()
         {
-            onConsole?.Invoke(string.Format(SOLNOTECVariables.LINK3, SOLNOTECVariables.binarySensor, getDevice().Name,
+            onConsole?.Invoke(string.Format(SOLNOTECVariables.LINK, SOLNOTECVariables.binarySensor, getDevice().Name,
                 isTesting));
 
             _name = getDevice().Name;

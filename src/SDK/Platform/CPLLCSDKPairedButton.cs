@@ -110,7 +110,7 @@ namespace SOLNOTEC.SDK.Platform
         // Link
         public override void Link()
         {
-            onConsole?.Invoke(string.Format(SOLNOTECVariables.LINK3, SOLNOTECVariables.buttonModule, getDevice().Name,
+            onConsole?.Invoke(string.Format(SOLNOTECVariables.LINK, SOLNOTECVariables.buttonModule, getDevice().Name,
                 isTesting));
 
             _name = getDevice().Name;

@@ -68,7 +68,7 @@ namespace SOLNOTEC.SDK.Platform
         // Link
         public override void Link()
         {
-            onConsole?.Invoke(string.Format(SOLNOTECVariables.LINK3, SOLNOTECVariables.buttonsList, getDevice().Name,
+            onConsole?.Invoke(string.Format(SOLNOTECVariables.LINK, SOLNOTECVariables.buttonsList, getDevice().Name,
                 isTesting));
 
             _name = getDevice().Name;

@@ -1,5 +1,5 @@
 /*
- * The driver's platform as the host sees it: setup fields through gxc(), an apply handler that
+ * The driver's platform as the host sees it: setup fields through getMethods(), an apply handler that
  * runs after the fields are checked, a link that runs in the background, and the devices it
  * pairs, one extension per device id. Debug output is switched by a SOLNOTECDebugSwitch.
  */
@@ -103,17 +103,17 @@ namespace SOLNOTEC.SDK.Platform
 			onConsole?.Invoke($"{platformName}: {fields.fields.Count} fields");
 		}
 
-		public CPLLCSDKMethods gxc()
+		public CPLLCSDKMethods getMethods()
 		{
 			return (fields);
 		}
 
-		public ConfigurationItemErrors gxd()
+		public ConfigurationItemErrors getErrors()
 		{
 			return (fields.errors);
 		}
 
-		public Dictionary<string, CPLLCSDKField> gwy()
+		public Dictionary<string, CPLLCSDKField> getFields()
 		{
 			return (fields.fields);
 		}

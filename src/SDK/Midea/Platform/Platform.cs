@@ -60,7 +60,7 @@ namespace SOLNOTEC.SDK.Midea.Platform
 
         public override void Dispose()
         {
-            onConsole?.Invoke(SOLNOTECVariables.DISPOSE1);
+            onConsole?.Invoke(SOLNOTECVariables.DISPOSE);
             midea.Dispose();
             base.Dispose();
         }
@@ -82,36 +82,36 @@ namespace SOLNOTEC.SDK.Midea.Platform
 
             // A free string; platformApply splits it with addressList and rejects the link step
             // unless every part parses as an IP address.
-            gxc().addString(SOLNOTECVariables.propAddress, SOLNOTECVariables.propAddressD, SOLNOTECVariables.propAddressK,
+            getMethods().addString(SOLNOTECVariables.propAddress, SOLNOTECVariables.propAddressD, SOLNOTECVariables.propAddressK,
                 string.Empty);
-            gxc().errorsOn(SOLNOTECVariables.InvalidIPAddress,
+            getMethods().errorsOn(SOLNOTECVariables.InvalidIPAddress,
                 SOLNOTECVariables.propAddress);
 
-            gxc().addPollingSeconds(30, 30, 3600, SOLNOTECVariables.propPolling);
+            getMethods().addPollingSeconds(30, 30, 3600, SOLNOTECVariables.propPolling);
 
             // Three-choice list that linkMidea turns into midea.displayLight: none gives null, and
             // the other two give the two bool values.
-            gxc().addList(SOLNOTECVariables.propModel, SOLNOTECVariables.propModelD, SOLNOTECVariables.propModelK,
+            getMethods().addList(SOLNOTECVariables.propDisplay, SOLNOTECVariables.propDisplayD, SOLNOTECVariables.propDisplayK,
                 SOLNOTECVariables.none, new string[] { SOLNOTECVariables.none, SOLNOTECVariables.off, SOLNOTECVariables.on });
 
-            gxc().addTempScale(true);
+            getMethods().addTempScale(true);
 
-            gxc().addString(SOLNOTECVariables.propAccount, SOLNOTECVariables.propAccountD, SOLNOTECVariables.propAccountK,
+            getMethods().addString(SOLNOTECVariables.propAccount, SOLNOTECVariables.propAccountD, SOLNOTECVariables.propAccountK,
                 string.Empty);
-            gxc().addString(SOLNOTECVariables.propPassword, SOLNOTECVariables.propPasswordD, SOLNOTECVariables.propPasswordK,
+            getMethods().addString(SOLNOTECVariables.propPassword, SOLNOTECVariables.propPasswordD, SOLNOTECVariables.propPasswordK,
                 string.Empty, false, true);
-            gxc().errorsOn(SOLNOTECVariables.InvalidUsernamePassword,
+            getMethods().errorsOn(SOLNOTECVariables.InvalidUsernamePassword,
                 SOLNOTECVariables.propAccount);
 
             // The cloud address field is declared only in development-licensed builds; otherwise
             // platformApply uses the default cloud address.
             if (SOLNOTECLicenseFiles.isDevelopment())
-                gxc().addString(SOLNOTECVariables.propCloud, SOLNOTECVariables.propCloudD, SOLNOTECVariables.propCloudK,
+                getMethods().addString(SOLNOTECVariables.propCloud, SOLNOTECVariables.propCloudD, SOLNOTECVariables.propCloudK,
                     string.Empty);
 
             // Saved value holding the device keys as one JSON object of string to string, written
             // by setKey and read by getKeys.
-            gxc().addSaved(SOLNOTECVariables.propKeys, string.Empty);
+            getMethods().addSaved(SOLNOTECVariables.propKeys, string.Empty);
 
             endPlatform();
         }
@@ -136,25 +136,25 @@ namespace SOLNOTEC.SDK.Midea.Platform
             onConsole?.Invoke(string.Format(SOLNOTECVariables.APPLY, SOLNOTECVariables.platformName,
                 action, stepId));
 
-            // Acts only on the link step and only while gxd() is empty; any other action or step
+            // Acts only on the link step and only while getErrors() is empty; any other action or step
             // does nothing.
-            if (isLinkStep(action, stepId) && gxd().Count == 0)
+            if (isLinkStep(action, stepId) && getErrors().Count == 0)
             {
-                var address = (gxc().getString(SOLNOTECVariables.propAddress) ?? string.Empty).Trim();
+                var address = (getMethods().getString(SOLNOTECVariables.propAddress) ?? string.Empty).Trim();
                 if (addressList(address).Any(item => !IPAddress.TryParse(item, out _)))
                 {
                     invalidIPAddress();
                     return;
                 }
 
-                var account = (gxc().getString(SOLNOTECVariables.propAccount) ?? string.Empty).Trim();
+                var account = (getMethods().getString(SOLNOTECVariables.propAccount) ?? string.Empty).Trim();
                 // The password is not trimmed, so leading and trailing spaces are kept, unlike the
                 // address and account.
-                var password = gxc().getString(SOLNOTECVariables.propPassword) ?? string.Empty;
+                var password = getMethods().getString(SOLNOTECVariables.propPassword) ?? string.Empty;
                 // The cloud override is read only in development builds and when the field exists;
                 // an empty result falls back to the default cloud address.
-                var cloud = SOLNOTECLicenseFiles.isDevelopment() && gwy().ContainsKey(SOLNOTECVariables.propCloud)
-                    ? (gxc().getString(SOLNOTECVariables.propCloud) ?? string.Empty).Trim()
+                var cloud = SOLNOTECLicenseFiles.isDevelopment() && getFields().ContainsKey(SOLNOTECVariables.propCloud)
+                    ? (getMethods().getString(SOLNOTECVariables.propCloud) ?? string.Empty).Trim()
                     : string.Empty;
                 midea.cloudAddress = cloud == string.Empty ? SOLNOTECVariables.cloudAddress : cloud;
 
@@ -167,13 +167,13 @@ namespace SOLNOTEC.SDK.Midea.Platform
                         return;
                     }
 
-                var pollingSeconds = gxc().getPollingSeconds();
-                var scale = gxc().getString(SOLNOTECVariables.propModel);
+                var pollingSeconds = getMethods().getPollingSeconds();
+                var light = getMethods().getString(SOLNOTECVariables.propDisplay);
                 if (!isCelsius.HasValue)
                 {
                     // Anything other than the fahrenheit value means Celsius, and later applies
                     // reuse this first answer.
-                    isCelsius = gxc().getString(SOLNOTECVariables.propTempScale) != SOLNOTECVariables.fahrenheit;
+                    isCelsius = getMethods().getString(SOLNOTECVariables.propTempScale) != SOLNOTECVariables.fahrenheit;
                 }
 
                 var celsius = isCelsius ?? false;
@@ -184,22 +184,22 @@ namespace SOLNOTEC.SDK.Midea.Platform
                 var key =
                     string.Format(
                         SOLNOTECVariables.linkKeyDrivers,
-                        address, pollingSeconds, scale, account, password, cloud);
+                        address, pollingSeconds, light, account, password, cloud);
                 if (key != linkedKey)
                     linkInBackground(key,
-                        () => linkMidea(address, pollingSeconds, scale, celsius, account, password));
+                        () => linkMidea(address, pollingSeconds, light, celsius, account, password));
             }
         }
 
-        private void linkMidea(string address, int pollingSeconds, string model, bool celsius, string account,
+        private void linkMidea(string address, int pollingSeconds, string light, bool celsius, string account,
             string password)
         {
             onConsole?.Invoke(string.Format(SOLNOTECVariables.UPDATE,
-                SOLNOTECVariables.platformName, address, pollingSeconds, model, celsius, account));
+                SOLNOTECVariables.platformName, address, pollingSeconds, light, celsius, account));
             try
             {
                 midea.pollingSeconds = pollingSeconds;
-                midea.displayLight = model == SOLNOTECVariables.off ? false : model == SOLNOTECVariables.on ? (bool?)true : null;
+                midea.displayLight = light == SOLNOTECVariables.off ? false : light == SOLNOTECVariables.on ? (bool?)true : null;
                 midea.account = account;
                 midea.password = password;
                 // Saved keys are loaded before Link, so midea starts with every key stored so far.
@@ -222,7 +222,7 @@ namespace SOLNOTEC.SDK.Midea.Platform
             {
                 // Returns an empty map when nothing is saved, when the JSON is the literal null,
                 // or when parsing fails after reporting the error, so callers always get a map.
-                var keysString = gxc().getSaved(SOLNOTECVariables.propKeys, string.Empty) ?? string.Empty;
+                var keysString = getMethods().getSaved(SOLNOTECVariables.propKeys, string.Empty) ?? string.Empty;
                 if (keysString != string.Empty)
                     return JsonConvert.DeserializeObject<Dictionary<string, string>>(keysString) ??
                            new Dictionary<string, string>();
@@ -247,7 +247,7 @@ namespace SOLNOTEC.SDK.Midea.Platform
                     // {"a":"1","b":"2"}.
                     var keys = getKeys();
                     keys[key] = value;
-                    gxc().storeSaved(SOLNOTECVariables.propKeys, JsonConvert.SerializeObject(keys), ConfigurationController);
+                    getMethods().storeSaved(SOLNOTECVariables.propKeys, JsonConvert.SerializeObject(keys), ConfigurationController);
                 }
             }
             catch (Exception e)
