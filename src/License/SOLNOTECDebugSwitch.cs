@@ -65,9 +65,7 @@ namespace SOLNOTEC.License
 
     public void Dispose()
     {
-      Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole("[SOLNOTECDebugSwitch.Dispose]");
+      this.onConsole?.Invoke("[SOLNOTECDebugSwitch.Dispose]");
       this.disposed = true;
       this.polling?.Dispose();
       this.moduleFlag?.Dispose();
@@ -86,30 +84,28 @@ namespace SOLNOTEC.License
       // An empty license version is replaced so console lines always show some text.
       if (this.driverVersion == string.Empty)
         this.SetDriverVersion("No License Found");
-      Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole("[SOLNOTECDebugSwitch.Start] " + name);
+      this.onConsole?.Invoke("[SOLNOTECDebugSwitch.Start] " + name);
       if (this.forceOn)
         CrestronConsole.PrintLine(this.module + ": " + this.driverVersion + " Debug: Forcing On");
       this.moduleFlag = new SOLNOTECFileFlag("/user", name);
       this.sdkFlag = new SOLNOTECFileFlag("/user", "SOLNOTEC.SDK.Debug");
-      foreach (SOLNOTECFileFlag solnotecFileFlag in new SOLNOTECFileFlag[2]
+      foreach (SOLNOTECFileFlag flag in new SOLNOTECFileFlag[2]
       {
         this.moduleFlag,
         this.sdkFlag
       })
       {
-        solnotecFileFlag.onException = new Action<string, Exception>(this.HandleFlagException);
-        solnotecFileFlag.onChanged = new Action<bool>(this.HandleFlagChanged);
-        solnotecFileFlag.Start();
+        flag.onException = this.HandleFlagException;
+        flag.onChanged = this.HandleFlagChanged;
+        flag.Start();
       }
       if (this.alsoOn == null)
         return;
-      SOLNOTECPolling solnotecPolling = new SOLNOTECPolling();
-      solnotecPolling.lowPriority = false;
-      solnotecPolling.onException = new Action<string, Exception>(this.HandlePollingException);
-      solnotecPolling.onTimedout = new Action(this.PollConfig);
-      this.polling = solnotecPolling;
+      SOLNOTECPolling polling = new SOLNOTECPolling();
+      polling.lowPriority = false;
+      polling.onException = this.HandlePollingException;
+      polling.onTimedout = this.PollConfig;
+      this.polling = polling;
       // Rechecks alsoOn on each timeout (interval argument 30); PollConfig also runs once right
       // away, so the first answer does not wait for the timer.
       this.polling.Start(30);
@@ -124,13 +120,11 @@ namespace SOLNOTEC.License
       try
       {
         // An exception from alsoOn is treated as false.
-        flag = this.alsoOn == null ? false : this.alsoOn();
+        flag = this.alsoOn != null && this.alsoOn();
       }
       catch (Exception ex)
       {
-        Action<string, Exception> onException = this.onException;
-        if (onException != null)
-          onException("[SOLNOTECDebugSwitch.PollConfig]", ex);
+        this.onException?.Invoke("[SOLNOTECDebugSwitch.PollConfig]", ex);
       }
       if (flag == this.configOn)
         return;
@@ -147,15 +141,13 @@ namespace SOLNOTEC.License
     /// </summary>
     private void Evaluate()
     {
-      Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole("[SOLNOTECDebugSwitch.Evaluate]");
+      this.onConsole?.Invoke("[SOLNOTECDebugSwitch.Evaluate]");
       if (this.disposed)
         return;
       bool flag;
       lock (this.syncRoot)
       {
-        flag = this.forceOn || this.configOn || (this.moduleFlag == null ? false : (this.moduleFlag.isSet ? true : false)) || (this.sdkFlag == null ? false : (this.sdkFlag.isSet ? true : false));
+        flag = this.forceOn || this.configOn || (this.moduleFlag != null && this.moduleFlag.isSet) || (this.sdkFlag != null && this.sdkFlag.isSet);
         if (flag == this.isOn)
           return;
         CrestronConsole.PrintLine(this.module + ": " + this.driverVersion + " Debug: turned " + (flag ? "On" : "Off"));
@@ -163,10 +155,7 @@ namespace SOLNOTEC.License
         if (flag)
           this.StartLogger();
       }
-      Action<bool> onChanged = this.onChanged;
-      if (onChanged == null)
-        return;
-      onChanged(flag);
+      this.onChanged?.Invoke(flag);
     }
 
     /// <summary>
@@ -178,25 +167,19 @@ namespace SOLNOTEC.License
       this.Logger.Start();
       if (this.Logger.displayMessage != null)
         return;
-      this.Logger.displayMessage = new Action<string>(this.DisplayMessage);
+      this.Logger.displayMessage = this.DisplayMessage;
     }
 
     private void HandleFlagException(string id, Exception exception)
     {
-      Action<string, Exception> onException = this.onException;
-      if (onException == null)
-        return;
-      onException(id, exception);
+      this.onException?.Invoke(id, exception);
     }
 
     private void HandleFlagChanged(bool value) => this.Evaluate();
 
     private void HandlePollingException(string id, Exception exception)
     {
-      Action<string, Exception> onException = this.onException;
-      if (onException == null)
-        return;
-      onException(id, exception);
+      this.onException?.Invoke(id, exception);
     }
 
     private void DisplayMessage(string message) => CrestronConsole.PrintLine(this.module + ": " + message);

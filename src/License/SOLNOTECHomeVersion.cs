@@ -27,9 +27,7 @@ namespace SOLNOTEC.License
 
     public static string version()
     {
-      Action<string> onConsole = SOLNOTECHomeVersion.onConsole;
-      if (onConsole != null)
-        onConsole("[SOLNOTECHomeVersion.version]");
+      SOLNOTECHomeVersion.onConsole?.Invoke("[SOLNOTECHomeVersion.version]");
       lock (SOLNOTECHomeVersion.lockObject)
       {
         SOLNOTECHomeVersion.AcquireInfo();
@@ -39,15 +37,13 @@ namespace SOLNOTEC.License
 
     public static bool atLeast(int major, int minor, bool unknown = false)
     {
-      Action<string> onConsole = SOLNOTECHomeVersion.onConsole;
-      if (onConsole != null)
-        onConsole(string.Format("[SOLNOTECHomeVersion.atLeast({0}, {1})]", (object) major, (object) minor));
+      SOLNOTECHomeVersion.onConsole?.Invoke(string.Format("[SOLNOTECHomeVersion.atLeast({0}, {1})]", major, minor));
       lock (SOLNOTECHomeVersion.lockObject)
       {
         SOLNOTECHomeVersion.AcquireInfo();
         // With a parsed 2.5, atLeast(2, 4) and atLeast(1, 9) are true, and atLeast(2, 6) and
         // atLeast(3, 0) are false.
-        return !(SOLNOTECHomeVersion.fullVersion == string.Empty) ? (SOLNOTECHomeVersion.majorVersion > major || (SOLNOTECHomeVersion.majorVersion == major && SOLNOTECHomeVersion.minorVersion >= minor)) : unknown;
+        return SOLNOTECHomeVersion.fullVersion != string.Empty ? (SOLNOTECHomeVersion.majorVersion > major || (SOLNOTECHomeVersion.majorVersion == major && SOLNOTECHomeVersion.minorVersion >= minor)) : unknown;
       }
     }
 
@@ -55,23 +51,19 @@ namespace SOLNOTEC.License
     {
       // After three failures a new attempt is made only when 60000 ms have passed since the last
       // one; the count keeps rising, but from then on only the time gate matters.
-      if (!(SOLNOTECHomeVersion.fullVersion == string.Empty) || (SOLNOTECHomeVersion.attempts >= 3 && Environment.TickCount - SOLNOTECHomeVersion.lastAttempt < 60000))
+      if (SOLNOTECHomeVersion.fullVersion != string.Empty || (SOLNOTECHomeVersion.attempts >= 3 && Environment.TickCount - SOLNOTECHomeVersion.lastAttempt < 60000))
         return;
       ++SOLNOTECHomeVersion.attempts;
       SOLNOTECHomeVersion.lastAttempt = Environment.TickCount;
-      Action<string> onConsole = SOLNOTECHomeVersion.onConsole;
-      if (onConsole != null)
-        onConsole(string.Format("[SOLNOTECHomeVersion.acquireInfo] Attempt {0}", (object) SOLNOTECHomeVersion.attempts));
+      SOLNOTECHomeVersion.onConsole?.Invoke(string.Format("[SOLNOTECHomeVersion.acquireInfo] Attempt {0}", SOLNOTECHomeVersion.attempts));
       try
       {
-        string b = string.Empty;
+        string reply = string.Empty;
         // The command result is only logged; the reply is parsed even when the command reports
         // failure.
-        bool success = CrestronConsole.SendControlSystemCommand("version", ref b);
-        Match match = SOLNOTECHomeVersion.ExtractVersion(b);
-        Action<string> onConsole2 = SOLNOTECHomeVersion.onConsole;
-        if (onConsole2 != null)
-          onConsole2(string.Format("[SOLNOTECHomeVersion.acquireInfo] Command{{{0}}} Match{{{1}}}", (object) success, (object) match.Success));
+        bool success = CrestronConsole.SendControlSystemCommand("version", ref reply);
+        Match match = SOLNOTECHomeVersion.ExtractVersion(reply);
+        SOLNOTECHomeVersion.onConsole?.Invoke(string.Format("[SOLNOTECHomeVersion.acquireInfo] Command{{{0}}} Match{{{1}}}", success, match.Success));
         // A reply without a match leaves fullVersion empty, so the next eligible call tries again.
         if (!match.Success)
           return;
@@ -84,17 +76,13 @@ namespace SOLNOTEC.License
       }
       catch (Exception ex)
       {
-        Action<string, Exception> onException = SOLNOTECHomeVersion.onException;
-        if (onException != null)
-          onException("[SOLNOTECHomeVersion.acquireInfo]", ex);
+        SOLNOTECHomeVersion.onException?.Invoke("[SOLNOTECHomeVersion.acquireInfo]", ex);
       }
     }
 
     private static Match ExtractVersion(string response)
     {
-      Action<string> onConsole = SOLNOTECHomeVersion.onConsole;
-      if (onConsole != null)
-        onConsole("[SOLNOTECHomeVersion.extractVersion]");
+      SOLNOTECHomeVersion.onConsole?.Invoke("[SOLNOTECHomeVersion.extractVersion]");
       Match match = Match.Empty;
       // "Program Version" is tried first and "Processor Version" only if it fails; a null reply is
       // searched as empty and gives a failed match.
