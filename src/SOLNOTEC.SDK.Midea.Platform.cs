@@ -987,7 +987,7 @@ internal sealed class BatteryStatusReporter
         {
             return;
         }
-        SOLNOTEC.SDK.SOLNOTECProperty<T> property = (SOLNOTEC.SDK.SOLNOTECProperty<T>)(object)this.mOwner.Properties[tName];
+        SOLNOTEC.SDK.SOLNOTECProperty<T> property = (SOLNOTEC.SDK.SOLNOTECProperty<T>)this.mOwner.Properties[tName];
         if (!EqualityComparer<T>.Default.Equals(property.Value, tValue))
         {
             property.Value = tValue;

@@ -79,7 +79,7 @@ namespace SOLNOTEC.Devices
       this.SerialNumber = found.serial ?? string.Empty;
       this.Manufacturer = "Midea";
       this.Model = "Portable AC";
-      this.FirmwareVersion = string.Format("JSON v{0}", (object) found.version);
+      this.FirmwareVersion = string.Format("JSON v{0}", found.version);
       this.Name = MideaUnit.BuildName(found);
       this.Address = found.address;
       this.isCentigrade = useCentigrade;
@@ -148,8 +148,8 @@ namespace SOLNOTEC.Devices
       this.currentMode = "Off";
       // The remembered running mode defaults to Cool, or else to the key after "Off"; with only
       // Off and Fan Only offered, that is Fan Only.
-      this.acMode = capabilities.cool ? "Cool" : ((IEnumerable<string>) this.modes.Keys).Skip<string>(1).First<string>();
-      this.currentFanMode = ((IEnumerable<string>) this.fanSpeeds.Keys).First<string>();
+      this.acMode = capabilities.cool ? "Cool" : this.modes.Keys.Skip(1).First();
+      this.currentFanMode = this.fanSpeeds.Keys.First();
       this.currentSwing = this.swingValues.Count > 0 ? "Off" : string.Empty;
       this.currentSmart = "Normal";
     }
@@ -223,7 +223,7 @@ namespace SOLNOTEC.Devices
     /// </summary>
     public override string ToString()
     {
-      return string.Format("{0}, Mode{{{1}, {2}, In={3}, Out={4}, Fan={5}, Swing={6}, Preset={7}, Light={8}, Available={9}}}", (object) base.ToString(), (object) this.currentMode, this.isCentigrade ? (object) "C" : (object) "F", (object) this.cool.value, (object) this.currentTemp, (object) this.currentFanMode, (object) this.currentSwing, (object) this.currentSmart, this.displayLight ? (object) "On" : (object) "Off", (object) this.isAvailable);
+      return string.Format("{0}, Mode{{{1}, {2}, In={3}, Out={4}, Fan={5}, Swing={6}, Preset={7}, Light={8}, Available={9}}}", base.ToString(), this.currentMode, this.isCentigrade ? "C" : "F", this.cool.value, this.currentTemp, this.currentFanMode, this.currentSwing, this.currentSmart, this.displayLight ? "On" : "Off", this.isAvailable);
     }
 
     /// <summary>
@@ -233,8 +233,8 @@ namespace SOLNOTEC.Devices
     /// </summary>
     private static string BuildName(MideaFound found)
     {
-      string str = found.ssid ?? string.Empty;
-      string serial = str.Length > 4 ? str.Substring(str.Length - 4).ToUpperInvariant() : found.id.ToString();
+      string ssid = found.ssid ?? string.Empty;
+      string serial = ssid.Length > 4 ? ssid.Substring(ssid.Length - 4).ToUpperInvariant() : found.id.ToString();
       return "Midea " + serial;
     }
 
@@ -245,23 +245,21 @@ namespace SOLNOTEC.Devices
     /// </summary>
     private void AdjustTemps()
     {
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole("[MUn(" + this.ID + ").AdjustTemps]");
-      foreach (SOLNOTECRange solnotecRange in new SOLNOTECRange[3]
+      this.onConsole?.Invoke("[MUn(" + this.ID + ").AdjustTemps]");
+      foreach (SOLNOTECRange range in new SOLNOTECRange[3]
       {
         this.heat,
         this.cool,
         this.auto
       })
       {
-        solnotecRange.min = this.isCentigrade ? this.capabilities.min : Math.Ceiling(MideaUnit.ToFahrenheit(this.capabilities.min));
-        solnotecRange.max = this.isCentigrade ? this.capabilities.max : Math.Floor(MideaUnit.ToFahrenheit(this.capabilities.max));
+        range.min = this.isCentigrade ? this.capabilities.min : Math.Ceiling(MideaUnit.ToFahrenheit(this.capabilities.min));
+        range.max = this.isCentigrade ? this.capabilities.max : Math.Floor(MideaUnit.ToFahrenheit(this.capabilities.max));
         // Half-degree steps in Celsius and whole degrees in Fahrenheit match the rounding in
         // SendTempCommand.
-        solnotecRange.step = this.isCentigrade ? 0.5 : 1.0;
-        if (solnotecRange.value < solnotecRange.min || solnotecRange.value > solnotecRange.max)
-          solnotecRange.value = this.isCentigrade ? 24.0 : 75.0;
+        range.step = this.isCentigrade ? 0.5 : 1.0;
+        if (range.value < range.min || range.value > range.max)
+          range.value = this.isCentigrade ? 24.0 : 75.0;
       }
     }
 
@@ -272,9 +270,7 @@ namespace SOLNOTEC.Devices
     /// </summary>
     internal void SetCentigrade(bool value)
     {
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole(string.Format("[MUn.AdjustForCentigrade({0}, {1})]", (object) this.ID, (object) value));
+      this.onConsole?.Invoke(string.Format("[MUn.AdjustForCentigrade({0}, {1})]", this.ID, value));
       lock (this.syncRoot)
       {
         if (this.isCentigrade == value)
@@ -304,15 +300,13 @@ namespace SOLNOTEC.Devices
     /// </summary>
     internal bool MarkAvailable()
     {
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole("[MUn(" + this.ID + ").HandleAvailable]");
+      this.onConsole?.Invoke("[MUn(" + this.ID + ").HandleAvailable]");
       lock (this.syncRoot)
       {
-        bool flag = this.isAvailable;
+        bool wasAvailable = this.isAvailable;
         this.SetFailureCount(0);
         this.isAvailable = true;
-        return !flag;
+        return !wasAvailable;
       }
     }
 
@@ -324,9 +318,7 @@ namespace SOLNOTEC.Devices
     /// </summary>
     internal bool ApplyStateIfNewer(MideaState update, long newVersion)
     {
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole(string.Format("[MUn.ProcessMideaStatus({0}, {1})]", (object) this.ID, (object) newVersion));
+      this.onConsole?.Invoke(string.Format("[MUn.ProcessMideaStatus({0}, {1})]", this.ID, newVersion));
       lock (this.syncRoot)
       {
         if (this.revision != newVersion)
@@ -352,47 +344,45 @@ namespace SOLNOTEC.Devices
     internal bool ApplyState(MideaState state)
     {
       MideaUnit.StateClosure closure = new MideaUnit.StateClosure();
-      closure.asq = state;
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole(string.Format("[MUn.ProcessMideaStatus({0}, {1})]", (object) this.ID, (object) closure.asq));
-      if (closure.asq == null)
+      closure.state = state;
+      this.onConsole?.Invoke(string.Format("[MUn.ProcessMideaStatus({0}, {1})]", this.ID, closure.state));
+      if (closure.state == null)
         return false;
       lock (this.syncRoot)
       {
-        string str = this.ToString();
+        string before = this.ToString();
         try
         {
-          this.current = closure.asq.copy();
+          this.current = closure.state.copy();
           this.hasState = true;
-          this.isOn = closure.asq.power;
+          this.isOn = closure.state.power;
           // Zero, unknown or unoffered mode numbers leave acMode as it was, but power still
           // decides whether currentMode shows it or Off.
-          if (closure.asq.mode > 0 && closure.asq.mode < MideaUnit.modeNames.Length && this.modes.ContainsKey(MideaUnit.modeNames[closure.asq.mode]))
-            this.acMode = MideaUnit.modeNames[closure.asq.mode];
+          if (closure.state.mode > 0 && closure.state.mode < MideaUnit.modeNames.Length && this.modes.ContainsKey(MideaUnit.modeNames[closure.state.mode]))
+            this.acMode = MideaUnit.modeNames[closure.state.mode];
           this.currentMode = this.isOn ? this.acMode : "Off";
           // The state holds Celsius, and the Fahrenheit display is rounded to whole degrees: 24 C
           // shows as 75 F (75.2 rounded).
-          double target = this.isCentigrade ? closure.asq.target : Math.Round(MideaUnit.ToFahrenheit(closure.asq.target));
+          double target = this.isCentigrade ? closure.state.target : Math.Round(MideaUnit.ToFahrenheit(closure.state.target));
           this.heat.value = target;
           this.cool.value = target;
           this.auto.value = target;
           // indoor may be missing; currentTemp and hasCurrentTemp then keep their last values.
-          int? indoor = closure.asq.indoor;
+          int? indoor = closure.state.indoor;
           if (indoor.HasValue)
           {
-            this.currentTemp = this.isCentigrade ? Math.Round((double) indoor.Value, 1) : Math.Round(MideaUnit.ToFahrenheit((double) indoor.Value));
+            this.currentTemp = this.isCentigrade ? Math.Round((double) indoor.Value, 1) : Math.Round(MideaUnit.ToFahrenheit(indoor.Value));
             this.hasCurrentTemp = true;
           }
-          this.currentFanMode = this.FanFromCommand(closure.asq.fan);
+          this.currentFanMode = this.FanFromCommand(closure.state.fan);
           // When no swing entry matches, a non-zero reported swing shows as the last key added
           // (Both when both axes swing), and zero shows as Off.
           if (this.swingValues.Count > 0)
-            this.currentSwing = this.swingValues.FirstOrDefault<KeyValuePair<string, int>>(new Func<KeyValuePair<string, int>, bool>(closure.asr)).Key ?? (closure.asq.swing != 0 ? this.swingValues.Keys.Last<string>() : "Off");
+            this.currentSwing = this.swingValues.FirstOrDefault(closure.MatchesSwing).Key ?? (closure.state.swing != 0 ? this.swingValues.Keys.Last() : "Off");
           // Presets are checked in the order Turbo, Eco, Sleep, Frost Protect, and the first one
           // that is set and offered wins, so turbo plus eco shows Turbo. Sleep needs no smartModes
           // check because it is always offered.
-          this.currentSmart = !closure.asq.turbo || !this.smartModes.ContainsKey("Turbo") ? (!closure.asq.eco || !this.smartModes.ContainsKey("Eco") ? (!closure.asq.sleep ? (!closure.asq.freeze || !this.smartModes.ContainsKey("Frost Protect") ? "Normal" : "Frost Protect") : "Sleep") : "Eco") : "Turbo";
+          this.currentSmart = !closure.state.turbo || !this.smartModes.ContainsKey("Turbo") ? (!closure.state.eco || !this.smartModes.ContainsKey("Eco") ? (!closure.state.sleep ? (!closure.state.freeze || !this.smartModes.ContainsKey("Frost Protect") ? "Normal" : "Frost Protect") : "Sleep") : "Eco") : "Turbo";
           // A processed report counts as contact, so the unit becomes available and its failure
           // count resets.
           this.SetFailureCount(0);
@@ -400,11 +390,9 @@ namespace SOLNOTEC.Devices
         }
         catch (Exception ex)
         {
-          System.Action<string, Exception> onException = this.onException;
-          if (onException != null)
-            onException("[MUn(" + this.ID + ").ProcessMideaStatus]", ex);
+          this.onException?.Invoke("[MUn(" + this.ID + ").ProcessMideaStatus]", ex);
         }
-        return str != this.ToString();
+        return before != this.ToString();
       }
     }
 
@@ -416,14 +404,12 @@ namespace SOLNOTEC.Devices
     private string FanFromCommand(int midea)
     {
       MideaUnit.FanSpeedClosure closure = new MideaUnit.FanSpeedClosure();
-      closure.asg = midea;
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole(string.Format("[MUn.FanFromCmd({0}, {1})]", (object) this.ID, (object) closure.asg));
-      if (closure.asg > 100 && this.fanSpeeds.ContainsKey("Auto"))
+      closure.midea = midea;
+      this.onConsole?.Invoke(string.Format("[MUn.FanFromCmd({0}, {1})]", this.ID, closure.midea));
+      if (closure.midea > 100 && this.fanSpeeds.ContainsKey("Auto"))
         return "Auto";
-      List<KeyValuePair<string, int>> list = this.fanSpeeds.Where<KeyValuePair<string, int>>(MideaUnit.DelegateCache.FanFilter ?? (MideaUnit.DelegateCache.FanFilter = new Func<KeyValuePair<string, int>, bool>(MideaUnit.DelegateCache.Instance.asn))).ToList<KeyValuePair<string, int>>();
-      return list.Count != 0 ? list.OrderBy<KeyValuePair<string, int>, int>(new Func<KeyValuePair<string, int>, int>(closure.ash)).First<KeyValuePair<string, int>>().Key : this.fanSpeeds.Keys.First<string>();
+      List<KeyValuePair<string, int>> list = this.fanSpeeds.Where(MideaUnit.DelegateCache.FanFilter ?? (MideaUnit.DelegateCache.FanFilter = MideaUnit.DelegateCache.Instance.IsFixedSpeed)).ToList();
+      return list.Count != 0 ? list.OrderBy(closure.Distance).First().Key : this.fanSpeeds.Keys.First();
     }
 
     /// <summary>
@@ -433,9 +419,7 @@ namespace SOLNOTEC.Devices
     /// </summary>
     private void ApplyChange(System.Action<MideaState> transform)
     {
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole("[MUn(" + this.ID + ").ApplyMidea]");
+      this.onConsole?.Invoke("[MUn(" + this.ID + ").ApplyMidea]");
       MideaState updated;
       lock (this.syncRoot)
       {
@@ -454,9 +438,7 @@ namespace SOLNOTEC.Devices
     public override void sendModeCommand(string mode)
     {
       MideaUnit.ModeClosure closure = new MideaUnit.ModeClosure();
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole("[MUn(" + this.ID + ").SendModeCommand] " + mode);
+      this.onConsole?.Invoke("[MUn(" + this.ID + ").SendModeCommand] " + mode);
       if (mode == null || !this.modes.ContainsKey(mode))
         return;
       this.currentMode = mode;
@@ -465,7 +447,7 @@ namespace SOLNOTEC.Devices
       if (mode == "Off")
       {
         this.isOn = false;
-        this.ApplyChange(MideaUnit.DelegateCache.PowerOff ?? (MideaUnit.DelegateCache.PowerOff = new System.Action<MideaState>(MideaUnit.DelegateCache.Instance.asn)));
+        this.ApplyChange(MideaUnit.DelegateCache.PowerOff ?? (MideaUnit.DelegateCache.PowerOff = MideaUnit.DelegateCache.Instance.TurnOff));
       }
       else
       {
@@ -473,8 +455,8 @@ namespace SOLNOTEC.Devices
         this.acMode = mode;
         // Array.IndexOf returns the first match, so Dry sends 3. Every offered mode other than Off
         // is in modeNames, so the index is never -1 here.
-        closure.asa = Array.IndexOf<string>(MideaUnit.modeNames, mode);
-        this.ApplyChange(new System.Action<MideaState>(closure.asb));
+        closure.mode = Array.IndexOf(MideaUnit.modeNames, mode);
+        this.ApplyChange(closure.Apply);
       }
     }
 
@@ -484,13 +466,11 @@ namespace SOLNOTEC.Devices
     public void setPower(bool on)
     {
       MideaUnit.PowerClosure closure = new MideaUnit.PowerClosure();
-      closure.asc = on;
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole(string.Format("[MUn.SOLNOTECMidea.sendCommand({0})] powerCommand{{{1}}}", (object) this.ID, (object) closure.asc));
-      this.isOn = closure.asc;
-      this.currentMode = closure.asc ? this.acMode : "Off";
-      this.ApplyChange(new System.Action<MideaState>(closure.asd));
+      closure.on = on;
+      this.onConsole?.Invoke(string.Format("[MUn.SOLNOTECMidea.sendCommand({0})] powerCommand{{{1}}}", this.ID, closure.on));
+      this.isOn = closure.on;
+      this.currentMode = closure.on ? this.acMode : "Off";
+      this.ApplyChange(closure.Apply);
     }
 
     /// <summary>
@@ -499,13 +479,11 @@ namespace SOLNOTEC.Devices
     public override void sendFanCommand(string command)
     {
       MideaUnit.FanClosure closure = new MideaUnit.FanClosure();
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole("[MUn(" + this.ID + ").SendFanCommand] " + command);
-      if (command == null || !this.fanSpeeds.TryGetValue(command, out closure.ase))
+      this.onConsole?.Invoke("[MUn(" + this.ID + ").SendFanCommand] " + command);
+      if (command == null || !this.fanSpeeds.TryGetValue(command, out closure.speed))
         return;
       this.currentFanMode = command;
-      this.ApplyChange(new System.Action<MideaState>(closure.asf));
+      this.ApplyChange(closure.Apply);
     }
 
     /// <summary>
@@ -514,26 +492,22 @@ namespace SOLNOTEC.Devices
     public override void sendSwingCommand(string command)
     {
       MideaUnit.SwingClosure closure = new MideaUnit.SwingClosure();
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole("[MUn(" + this.ID + ").SendSwingCommand] " + command);
-      if (command == null || !this.swingValues.TryGetValue(command, out closure.asi))
+      this.onConsole?.Invoke("[MUn(" + this.ID + ").SendSwingCommand] " + command);
+      if (command == null || !this.swingValues.TryGetValue(command, out closure.swing))
         return;
       this.currentSwing = command;
-      this.ApplyChange(new System.Action<MideaState>(closure.asj));
+      this.ApplyChange(closure.Apply);
     }
 
     public override void sendSmartCommand(string command)
     {
       MideaUnit.SmartClosure closure = new MideaUnit.SmartClosure();
       closure.command = command;
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole("[MUn(" + this.ID + ").SendSmartCommand] " + closure.command);
+      this.onConsole?.Invoke("[MUn(" + this.ID + ").SendSmartCommand] " + closure.command);
       if (closure.command == null || !this.smartModes.ContainsKey(closure.command))
         return;
       this.currentSmart = closure.command;
-      this.ApplyChange(new System.Action<MideaState>(closure.Apply));
+      this.ApplyChange(closure.Apply);
     }
 
     public override void setAutoTemp(double temp) => this.SendTempCommand(temp);
@@ -550,19 +524,17 @@ namespace SOLNOTEC.Devices
     private void SendTempCommand(double temp)
     {
       MideaUnit.TargetClosure closure = new MideaUnit.TargetClosure();
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole(string.Format("[MUn.SendTempCommand({0})] target{{{1}}}", (object) this.ID, (object) temp));
+      this.onConsole?.Invoke(string.Format("[MUn.SendTempCommand({0})] target{{{1}}}", this.ID, temp));
       // The cool range limits stand in for all three ranges because AdjustTemps gives all three
       // the same limits.
-      double num = Math.Max(this.cool.min, Math.Min(this.cool.max, temp));
-      double target = this.isCentigrade ? Math.Round(num * 2.0, MidpointRounding.AwayFromZero) / 2.0 : Math.Round(num);
+      double clamped = Math.Max(this.cool.min, Math.Min(this.cool.max, temp));
+      double target = this.isCentigrade ? Math.Round(clamped * 2.0, MidpointRounding.AwayFromZero) / 2.0 : Math.Round(clamped);
       this.heat.value = target;
       this.cool.value = target;
       this.auto.value = target;
       closure.celsius = this.isCentigrade ? target : MideaUnit.toCelsius(target);
       closure.celsius = Math.Max(this.capabilities.min, Math.Min(this.capabilities.max, closure.celsius));
-      this.ApplyChange(new System.Action<MideaState>(closure.Apply));
+      this.ApplyChange(closure.Apply);
     }
 
     /// <summary>
@@ -572,9 +544,7 @@ namespace SOLNOTEC.Devices
     /// </summary>
     public void setDisplayLight(bool on)
     {
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole(string.Format("[MUn.SetDisplayLight({0})] {1}", (object) this.ID, (object) on));
+      this.onConsole?.Invoke(string.Format("[MUn.SetDisplayLight({0})] {1}", this.ID, on));
       if (this.displayLight == on)
         return;
       this.driver.queueDisplayToggle(this);
@@ -585,15 +555,13 @@ namespace SOLNOTEC.Devices
     /// </summary>
     public override void sync()
     {
-      System.Action<string> onConsole = this.onConsole;
-      if (onConsole != null)
-        onConsole("[MUn(" + this.ID + ").Sync] Requesting immediate status");
+      this.onConsole?.Invoke("[MUn(" + this.ID + ").Sync] Requesting immediate status");
       this.driver.Refresh(this);
     }
 
     private sealed partial class ModeClosure
     {
-      public int asa;
+      public int mode;
 
       public ModeClosure()
       {
@@ -602,7 +570,7 @@ namespace SOLNOTEC.Devices
 
     private sealed partial class PowerClosure
     {
-      public bool asc;
+      public bool on;
 
       public PowerClosure()
       {
@@ -611,7 +579,7 @@ namespace SOLNOTEC.Devices
 
     private sealed partial class FanClosure
     {
-      public int ase;
+      public int speed;
 
       public FanClosure()
       {
@@ -620,7 +588,7 @@ namespace SOLNOTEC.Devices
 
     private sealed partial class FanSpeedClosure
     {
-      public int asg;
+      public int midea;
 
       public FanSpeedClosure()
       {
@@ -629,7 +597,7 @@ namespace SOLNOTEC.Devices
 
     private sealed partial class SwingClosure
     {
-      public int asi;
+      public int swing;
 
       public SwingClosure()
       {
@@ -675,7 +643,7 @@ namespace SOLNOTEC.Devices
 
     private sealed partial class StateClosure
     {
-      public MideaState asq;
+      public MideaState state;
 
       public StateClosure()
       {

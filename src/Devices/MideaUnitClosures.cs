@@ -10,43 +10,43 @@ namespace SOLNOTEC.Devices
   {
     private sealed partial class ModeClosure
     {
-      internal void asb(MideaState s)
+      internal void Apply(MideaState s)
       {
         s.power = true;
-        s.mode = this.asa;
+        s.mode = this.mode;
       }
     }
 
     private sealed partial class PowerClosure
     {
-      internal void asd(MideaState s) => s.power = this.asc;
+      internal void Apply(MideaState s) => s.power = this.on;
     }
 
     private sealed partial class FanClosure
     {
-      internal void asf(MideaState s) => s.fan = this.ase;
+      internal void Apply(MideaState s) => s.fan = this.speed;
     }
 
     private sealed partial class FanSpeedClosure
     {
-      internal int ash(KeyValuePair<string, int> kv) => Math.Abs(kv.Value - this.asg);
+      internal int Distance(KeyValuePair<string, int> kv) => Math.Abs(kv.Value - this.midea);
     }
 
     private sealed partial class SwingClosure
     {
-      internal void asj(MideaState s) => s.swing = this.asi;
+      internal void Apply(MideaState s) => s.swing = this.swing;
     }
 
     private sealed partial class DelegateCache
     {
-      internal bool asn(KeyValuePair<string, int> kv) => kv.Value <= 100;
+      internal bool IsFixedSpeed(KeyValuePair<string, int> kv) => kv.Value <= 100;
 
-      internal void asn(MideaState s) => s.power = false;
+      internal void TurnOff(MideaState s) => s.power = false;
     }
 
     private sealed partial class StateClosure
     {
-      internal bool asr(KeyValuePair<string, int> kv) => kv.Value == this.asq.swing;
+      internal bool MatchesSwing(KeyValuePair<string, int> kv) => kv.Value == this.state.swing;
     }
   }
 }
