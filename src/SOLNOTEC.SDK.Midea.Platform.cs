@@ -63,11 +63,11 @@ internal sealed class DeviceSession : IDisposable
     private readonly object btRxLock = new object();
     private readonly object transcLock = new object();
     /// <summary>
-    /// Raw received bytes not yet split into packets; complete packets move to btPackId for Receive
+    /// Raw received bytes not yet split into packets; complete packets move to btPackets for Receive
     /// to take.
     /// </summary>
     private readonly List<byte> btBuffer = new List<byte>();
-    private readonly Queue<byte[]> btPackId = new Queue<byte[]>();
+    private readonly Queue<byte[]> btPackets = new Queue<byte[]>();
 
     private int vSequence = 0;
     /// <summary>
@@ -194,7 +194,7 @@ internal sealed class DeviceSession : IDisposable
             // answer to this request.
             lock (this.btRxLock)
             {
-                this.btPackId.Clear();
+                this.btPackets.Clear();
             }
 
             Byte[] updatedBytes = SOLNOTEC.Devices.MideaProtocol.packet(this.GetDeviceId(), bytes);
@@ -231,7 +231,7 @@ internal sealed class DeviceSession : IDisposable
                 {
                     body = SOLNOTEC.Devices.MideaProtocol.body(
                         SOLNOTEC.Devices.MideaProtocol.unpacket(this.Unwrap(rs, localKeyCopy)),
-                        172
+                        SOLNOTEC.Devices.MideaProtocol.cApplianceAC
                     );
                 }
                 catch (Exception e)
@@ -267,8 +267,8 @@ internal sealed class DeviceSession : IDisposable
 
         if (this.GetProtocolVersion() == 3)
         {
-            Int32 version1;
-            return SOLNOTEC.Devices.MideaProtocol.unv3(rs, localKeyCopy, out version1);
+            Int32 version;
+            return SOLNOTEC.Devices.MideaProtocol.unv3(rs, localKeyCopy, out version);
         }
         else
         {
@@ -299,7 +299,7 @@ internal sealed class DeviceSession : IDisposable
         byte[] rs;
         lock (this.btRxLock)
         {
-            while (this.btPackId.Count == 0)
+            while (this.btPackets.Count == 0)
             {
                 // The remaining time is recomputed on each loop because PulseAll from OnReceived
                 // can wake this thread before any packet is queued.
@@ -312,7 +312,7 @@ internal sealed class DeviceSession : IDisposable
                 Monitor.Wait(this.btRxLock, millisecondsTimeout);
             }
 
-            rs = this.btPackId.Dequeue();
+            rs = this.btPackets.Dequeue();
         }
 
         return rs;
@@ -338,24 +338,24 @@ internal sealed class DeviceSession : IDisposable
             {
                 // The result is read as a packet length when positive, "need more bytes" when
                 // zero, and "not a valid start" when negative.
-                Int32 num = SOLNOTEC.Devices.MideaProtocol.complete(this.btBuffer);
-                if (num < 0)
+                Int32 length = SOLNOTEC.Devices.MideaProtocol.complete(this.btBuffer);
+                if (length < 0)
                 {
                     // Scanning from index 1 always drops at least one byte, so the loop cannot
                     // spin on the same bad start; it stops at the next byte pair 90,90 or 131,112.
-                    Int32 num1 = 1;
+                    Int32 start = 1;
                     while (
-                        num1 < this.btBuffer.Count - 1 &&
-                        ((this.btBuffer[num1] != 90 || this.btBuffer[num1 + 1] != 90) &&
-                            (this.btBuffer[num1] != 131 || this.btBuffer[num1 + 1] != 112)))
+                        start < this.btBuffer.Count - 1 &&
+                        ((this.btBuffer[start] != 90 || this.btBuffer[start + 1] != 90) &&
+                            (this.btBuffer[start] != 131 || this.btBuffer[start + 1] != 112)))
                     {
-                        num1++;
+                        start++;
                     }
 
                     // With no pair found, the scan stops at the last byte and everything before it
                     // is dropped, keeping that byte in case it begins a pair completed by later
                     // data.
-                    this.btBuffer.RemoveRange(0, Math.Min(num1, this.btBuffer.Count));
+                    this.btBuffer.RemoveRange(0, Math.Min(start, this.btBuffer.Count));
                     if (this.btBuffer.Count >= 2)
                     {
                         continue;
@@ -363,13 +363,13 @@ internal sealed class DeviceSession : IDisposable
 
                     break;
                 }
-                else if (num == 0)
+                else if (length == 0)
                 {
                     break;
                 }
 
-                this.btPackId.Enqueue(this.btBuffer.GetRange(0, num).ToArray());
-                this.btBuffer.RemoveRange(0, num);
+                this.btPackets.Enqueue(this.btBuffer.GetRange(0, length).ToArray());
+                this.btBuffer.RemoveRange(0, length);
             }
 
             // Wakes any Receive waiting on the same monitor, even when no packet was completed;
@@ -429,7 +429,7 @@ internal sealed class DeviceSession : IDisposable
         lock (this.btRxLock)
         {
             this.btBuffer.Clear();
-            this.btPackId.Clear();
+            this.btPackets.Clear();
         }
 
         this.vClient = nSocket;
@@ -455,7 +455,7 @@ internal sealed class DeviceSession : IDisposable
         {
             lock (this.btRxLock)
             {
-                this.btPackId.Clear();
+                this.btPackets.Clear();
             }
 
             var socket = this.vClient;
@@ -464,22 +464,22 @@ internal sealed class DeviceSession : IDisposable
                 break;
             }
 
-            Byte[] array = this.Receive(DateTime.UtcNow.AddMilliseconds(2000));
+            Byte[] reply = this.Receive(DateTime.UtcNow.AddMilliseconds(2000));
             // A missing reply moves on to the next try, while a reply that cannot be used marks
             // authentication failed and stops at once.
-            if (array != null)
+            if (reply != null)
             {
                 Int32 version;
 
                 try
                 {
-                    array = SOLNOTEC.Devices.MideaProtocol.unv3(array, null, out version);
+                    reply = SOLNOTEC.Devices.MideaProtocol.unv3(reply, null, out version);
                 }
                 catch (Exception ex)
                 {
                     this.onConsole?.Invoke(String.Format("[{0}] MideaTcp.v3 parse FAIL {1}", this.GetDeviceId(), ex.Message));
                     version = -1;
-                    array = null;
+                    reply = null;
                 }
                 if (version != 1)
                 {
@@ -487,15 +487,15 @@ internal sealed class DeviceSession : IDisposable
                     break;
                 }
 
-                Byte[] numArray1 = SOLNOTEC.Devices.MideaProtocol.localKey(array, this.GetKey());
-                if (numArray1 == null)
+                Byte[] sessionKey = SOLNOTEC.Devices.MideaProtocol.localKey(reply, this.GetKey());
+                if (sessionKey == null)
                 {
                     this.SetAuthFailed(true);
                     break;
                 }
                 this.SetAuthFailed(false);
 
-                this.key = numArray1;
+                this.key = sessionKey;
                 // Pause after a successful key exchange before the first request is sent on the
                 // new session.
                 Thread.Sleep(1000);
@@ -677,7 +677,7 @@ internal sealed class WebSocketTransport : TransportBase, IDisposable
         Int32 tConnectTimeout,
         CancellationToken cancellationToken)
     {
-        this.OnConsole()?.Invoke($"[SOLNOTECRfWs.connect.08_ws] begin Uri={uri} Sub={subprotocol}");
+        this.OnConsole()?.Invoke($"[SOLNOTECRfWs.connect] begin Uri={uri} Sub={subprotocol}");
 
         foreach (KeyValuePair<string, string> header in headers)
         {
@@ -698,7 +698,7 @@ internal sealed class WebSocketTransport : TransportBase, IDisposable
 
     public void SendText(byte[] bytes, Int32 tSendTimeout, CancellationToken cancellationToken)
     {
-        this.OnConsole()?.Invoke($"[SOLNOTECRfWs.sendText.03_txsrc] bytes={bytes.Length}");
+        this.OnConsole()?.Invoke($"[SOLNOTECRfWs.sendText] bytes={bytes.Length}");
        
         using (CancellationTokenSource joined = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
         {
@@ -709,7 +709,7 @@ internal sealed class WebSocketTransport : TransportBase, IDisposable
 
     public void SendBinary(byte[] bytes, Int32 tSendTimeout, CancellationToken cancellationToken)
     {
-        this.OnConsole()?.Invoke($"[SOLNOTECRfWs.sendBinary.02_txsrc] bytes={bytes.Length}");
+        this.OnConsole()?.Invoke($"[SOLNOTECRfWs.sendBinary] bytes={bytes.Length}");
 
         using (CancellationTokenSource joined = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
         {
@@ -725,7 +725,7 @@ internal sealed class WebSocketTransport : TransportBase, IDisposable
     /// </summary>
     public bool ReceiveMessage(MemoryStream payload, CancellationToken cancellationToken, out string closeReason)
     {
-        this.OnConsole()?.Invoke($"[SOLNOTECRfWs.receiveMessage.03_ws]");
+        this.OnConsole()?.Invoke($"[SOLNOTECRfWs.receiveMessage]");
         closeReason = null;
 
         WebSocketReceiveResult r;
@@ -753,7 +753,7 @@ internal sealed class WebSocketTransport : TransportBase, IDisposable
     /// </summary>
     public void Close()
     {
-        this.OnConsole()?.Invoke($"[SOLNOTECRfWs.close.05_ws_state] state={this.socket.State}");
+        this.OnConsole()?.Invoke($"[SOLNOTECRfWs.close] state={this.socket.State}");
         try
         {
             if (this.socket.State != WebSocketState.Open &&
@@ -781,7 +781,7 @@ internal sealed class WebSocketTransport : TransportBase, IDisposable
 
     public void Abort()
     {
-        this.OnConsole()?.Invoke($"[SOLNOTECRfWs.close.05_ws_state] abort");
+        this.OnConsole()?.Invoke($"[SOLNOTECRfWs.close] abort");
         try
         {
             this.socket.Abort();
@@ -1045,7 +1045,7 @@ internal partial class SensorBinding
     public static void RegisterStrings(SOLNOTEC.SDK.ICPLLCOwner owner, IEnumerable<SensorBinding> routes, Action<string> onConsole)
     {
         if (onConsole != null)
-            onConsole("[roadmap.SDK.RfRoute.register]");
+            onConsole("[SensorBinding.register]");
         // The filter delegate is created on first use and cached in a static field for later
         // calls.
         foreach (SensorBinding rt in routes.Where(BindingFilters.RegisterFilter ?? (BindingFilters.RegisterFilter = BindingFilters.Instance.SelectForRegister)))
@@ -1060,7 +1060,7 @@ internal partial class SensorBinding
     public static void ReloadValues(SOLNOTEC.SDK.ICPLLCOwner owner, IEnumerable<SensorBinding> routes, Action<string> onConsole)
     {
         if (onConsole != null)
-            onConsole("[roadmap.SDK.RfRoute.load]");
+            onConsole("[SensorBinding.load]");
         foreach (SensorBinding rt in routes)
         {
             rt.lastValue = rt.isEnabled()
@@ -1076,7 +1076,7 @@ internal partial class SensorBinding
     public static void RemoveEvents(SOLNOTEC.SDK.ICPLLCOwner owner, IEnumerable<SensorBinding> routes, Action<string> onConsole)
     {
         if (onConsole != null)
-            onConsole("[roadmap.SDK.RfRoute.unload]");
+            onConsole("[SensorBinding.unload]");
         foreach (SensorBinding rt in routes)
         {
             SOLNOTECEvent.Remove(owner, rt.eventKey);
@@ -1091,7 +1091,7 @@ internal partial class SensorBinding
     public static void CreateChangeEvents(IEnumerable<SensorBinding> routes, Func<string, string, string, string, SOLNOTECChangeEvent> reg, Action<string> onConsole)
     {
         if (onConsole != null)
-            onConsole("[roadmap.SDK.RfRoute.registerEvents]");
+            onConsole("[SensorBinding.registerEvents]");
         foreach (SensorBinding rt in routes.Where(BindingFilters.ChangeFilter ?? (BindingFilters.ChangeFilter = BindingFilters.Instance.SelectForChange)))
         {
             rt.changeEvent = reg(rt.eventKey, rt.eventTitle, rt.resetEventKey, rt.eventDescription);
@@ -1100,7 +1100,7 @@ internal partial class SensorBinding
     public static void UpdateThresholdEvents(IEnumerable<SensorBinding> routes, Action<string> onConsole)
     {
         if (onConsole != null)
-            onConsole("[roadmap.SDK.RfRoute.updateEvents]");
+            onConsole("[SensorBinding.updateEvents]");
         foreach (SensorBinding rt in routes.Where(BindingFilters.ThresholdFilter ?? (BindingFilters.ThresholdFilter = BindingFilters.Instance.SelectForThreshold)))
         {
             double level = rt.readValue();

@@ -16,7 +16,7 @@ public class ProtocolTests
         byte[] p = MideaProtocol.packet(0x123456789AL, frame);
         Assert.Equal(frame, MideaProtocol.unpacket(p));
         Assert.Equal(0x123456789AL, MideaProtocol.packetId(p));
-        Assert.Equal(0x41, MideaProtocol.body(frame, 0xAC)[0]);
+        Assert.Equal(0x41, MideaProtocol.body(frame, MideaProtocol.cApplianceAC)[0]);
         Assert.Null(MideaProtocol.body(frame, 0xA1));
 
         byte[] bad = (byte[])p.Clone();
@@ -24,7 +24,7 @@ public class ProtocolTests
         Assert.Throws<FormatException>(() => MideaProtocol.unpacket(bad));
         byte[] badFrame = (byte[])frame.Clone();
         badFrame[12] ^= 1;
-        Assert.Null(MideaProtocol.body(badFrame, 0xAC));
+        Assert.Null(MideaProtocol.body(badFrame, MideaProtocol.cApplianceAC));
     }
 
     [Fact]

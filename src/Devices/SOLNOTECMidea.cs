@@ -340,7 +340,7 @@ namespace SOLNOTEC.Devices
 
 				// Units of any other type count a miss on each scan and are reported once, on the
 				// cFailScans-th miss.
-				if (f.type != 0xAC)
+				if (f.type != MideaProtocol.cApplianceAC)
 				{
 					if (miss(f.id) == cFailScans)
 						onError?.Invoke($"Midea unit {f.id} at {f.address} answered as type {f.type:X2}, not a heat pump; ignored.");
