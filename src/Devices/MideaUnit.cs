@@ -193,7 +193,7 @@ namespace SOLNOTEC.Devices
 
     public bool hasDisplay => this.capabilities.display;
 
-    internal DeviceSession FetchSource() => this.session;
+    internal DeviceSession GetSession() => this.session;
 
     private void SetSession(DeviceSession value) => this.session = value;
 

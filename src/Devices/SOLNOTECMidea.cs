@@ -172,7 +172,7 @@ namespace SOLNOTEC.Devices
 				foreach (MideaUnit unit in byId.Values)
 				{
 					unit.onConsole = console;
-					unit.FetchSource().SetConsole(console);
+					unit.GetSession().SetConsole(console);
 				}
 			if (worker != null)
 				worker.onConsole = console;
@@ -328,12 +328,11 @@ namespace SOLNOTEC.Devices
 				lock (gUnits)
 					if (byId.TryGetValue(f.id, out u))
 					{
-						if (u.FetchSource().GetHost() != f.address || u.FetchSource().GetPort() != f.port)
+						if (u.GetSession().GetHost() != f.address || u.GetSession().GetPort() != f.port)
 						{
 							onConsole?.Invoke($"Midea unit {f.id} moved to {f.address}:{f.port}");
-							DeviceSession rebuild = u.FetchSource();
-							MideaFound found = f;
-							worker?.TryEnqueue(() => rebind(u, rebuild, found));
+							DeviceSession session = u.GetSession();
+							worker?.TryEnqueue(() => rebind(u, session, f));
 						}
 						continue;
 					}
@@ -475,9 +474,9 @@ namespace SOLNOTEC.Devices
 				return (false);
 			}
 
-			// x allows one sign-in retry across both passes: the first token failure drops the
+			// mayRetry allows one sign-in retry across both passes: the first token failure drops the
 			// shared session and signs in again, and later failures do not.
-			bool x = true;
+			bool mayRetry = true;
 			// Tokens are requested for two udpid forms of the unit id, true first; the first pair
 			// that authenticates is cached in keys and reported through onKey.
 			foreach (bool re in new bool[] { true, false })
@@ -485,9 +484,9 @@ namespace SOLNOTEC.Devices
 				string token;
 				string sToken;
 				bool got = c.token(MideaProtocol.udpid(f.id, re), f.id, out token, out sToken);
-				if (!got && x)
+				if (!got && mayRetry)
 				{
-					x = false;
+					mayRetry = false;
 					cloud = null;
 					c.Dispose();
 					c = cloudLink();
@@ -678,14 +677,14 @@ namespace SOLNOTEC.Devices
 			// The revision read before the request decides the path: if it changed while the
 			// request was in flight, the reply is not applied and the unit is only marked
 			// available.
-			long g = u.GetRevision();
-			MideaState s = MideaState.parse(u.FetchSource().SendRequest(MideaProtocol.getState(), p => p != null && p[0] == MideaProtocol.cRespState, 3));
+			long revision = u.GetRevision();
+			MideaState s = MideaState.parse(u.GetSession().SendRequest(MideaProtocol.getState(), p => p != null && p[0] == MideaProtocol.cRespState, 3));
 			if (s != null)
 			{
-				bool w = u.isAvailable;
+				bool wasAvailable = u.isAvailable;
 				// onUpdate fires when the chosen call returns true or when the unit was
 				// unavailable before this reply.
-				if ((u.GetRevision() == g ? u.ApplyStateIfNewer(s, g) : u.MarkAvailable()) || !w)
+				if ((u.GetRevision() == revision ? u.ApplyStateIfNewer(s, revision) : u.MarkAvailable()) || !wasAvailable)
 					onUpdate?.Invoke(u);
 				return (true);
 			}
@@ -761,8 +760,8 @@ namespace SOLNOTEC.Devices
 
 			// As in poll, the revision is read before sending and passed with the readback to
 			// ApplyStateIfNewer.
-			long g = u.GetRevision();
-			MideaState got = MideaState.parse(u.FetchSource().SendRequest(MideaProtocol.setState(s), p => p != null && p[0] == MideaProtocol.cRespState, 3));
+			long revision = u.GetRevision();
+			MideaState got = MideaState.parse(u.GetSession().SendRequest(MideaProtocol.setState(s), p => p != null && p[0] == MideaProtocol.cRespState, 3));
 			if (got == null)
 			{
 				onConsole?.Invoke($"Midea apply {u.ID}: no/NAK reply (bad key? group control?)");
@@ -771,7 +770,7 @@ namespace SOLNOTEC.Devices
 				onUpdate?.Invoke(u);
 				return;
 			}
-			u.ApplyStateIfNewer(got, g);
+			u.ApplyStateIfNewer(got, revision);
 			onUpdate?.Invoke(u);
 		}
 
@@ -787,18 +786,18 @@ namespace SOLNOTEC.Devices
 		/// Sends one toggle with a single attempt that accepts any reply, then polls to see whether
 		/// the light changed. A change resets the pending count; no change raises it and reports
 		/// once at cDisplayFails, after which align stops queuing and only queueDisplayToggle still
-		/// reaches here. With b true it first returns when no setting is chosen or the light
+		/// reaches here. With recheck true it first returns when no setting is chosen or the light
 		/// already matches.
 		/// </summary>
-		private void adjust(MideaUnit u, bool b)
+		private void adjust(MideaUnit u, bool recheck)
 		{
 			onConsole?.Invoke(
-				$"Midea adjust {u.ID} {b}");
+				$"Midea adjust {u.ID} {recheck}");
 
 			bool was = u.displayLight;
-			if (b && (displayLight == null || was == displayLight.Value))
+			if (recheck && (displayLight == null || was == displayLight.Value))
 				return;
-			u.FetchSource().SendRequest(MideaProtocol.toggleDisplay(), p => true, 1);
+			u.GetSession().SendRequest(MideaProtocol.toggleDisplay(), p => true, 1);
 			poll(u);
 			if (u.displayLight != was)
 			{
@@ -829,7 +828,7 @@ namespace SOLNOTEC.Devices
 			lock (gUnits)
 				v = byId.Values.ToList();
 			foreach (MideaUnit u in v)
-				u.FetchSource().Dispose();
+				u.GetSession().Dispose();
 		}
 	}
 }
