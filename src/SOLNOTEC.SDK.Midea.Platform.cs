@@ -1131,7 +1131,7 @@ internal static class WebSocketFrame
     {
         // SHA-1 over the ASCII client key followed by a string from the string table, returned as
         // Base64.
-        byte[] hash = SOLNOTEC.Support.CPLLCSHA1.compute(Encoding.ASCII.GetBytes(tKey + StringTable.rc(-1059452165)));
+        byte[] hash = SHA1.HashData(Encoding.ASCII.GetBytes(tKey + StringTable.rc(-1059452165)));
         return Convert.ToBase64String(hash);
     }
 

@@ -1,11 +1,10 @@
 /*
- * Small shared helpers: a polling timer, a one-thread work queue, hex and SHA-1 helpers, the
+ * Small shared helpers: a polling timer, a one-thread work queue, hex helpers, the
  * debug logger and a file flag that is set while a file of that name exists.
  */
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -156,14 +155,6 @@ namespace SOLNOTEC.Support
 			{
 				return (null);
 			}
-		}
-	}
-
-	public static class CPLLCSHA1
-	{
-		public static byte[] compute(byte[] data)
-		{
-			return (SHA1.HashData(data));
 		}
 	}
 
