@@ -889,7 +889,7 @@ internal sealed class BatteryStatusReporter
             if (!this.mOwner.Properties.ContainsKey("BatteryLevel"))
             {
                 this.mOwner.Properties["BatteryLevel"] =
-                    new SOLNOTEC.SDK.SOLNOTECProperty<Int64>(this.mOwner, "BatteryLevel", null, null, null, null, true, false, false, null, null, null, (DriverEntityValueRange)null, "Battery Level")
+                    new SOLNOTEC.SDK.SOLNOTECProperty<Int64>(this.mOwner, "BatteryLevel", null, null, null, null, true, false, false, null, null, null, null, "Battery Level")
                     {
                         Value = this.BatteryPercent()
                     };
@@ -898,7 +898,7 @@ internal sealed class BatteryStatusReporter
             if (!this.mOwner.Properties.ContainsKey("BatteryLow"))
             {
                 this.mOwner.Properties["BatteryLow"] =
-                    new SOLNOTEC.SDK.SOLNOTECProperty<Boolean>(this.mOwner, "BatteryLow", null, null, null, null, true, false, false, null, null, null, (DriverEntityValueRange)null, "Battery Low")
+                    new SOLNOTEC.SDK.SOLNOTECProperty<Boolean>(this.mOwner, "BatteryLow", null, null, null, null, true, false, false, null, null, null, null, "Battery Low")
                     {
                         Value = this.BatteryLow()
                     };
@@ -1040,7 +1040,7 @@ internal partial class SensorBinding
             return null;
         }
         double d;
-        return double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : (double?)null;
+        return double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out d) ? d : null;
     }
     public static void RegisterStrings(SOLNOTEC.SDK.ICPLLCOwner owner, IEnumerable<SensorBinding> routes, Action<string> onConsole)
     {
@@ -1065,7 +1065,7 @@ internal partial class SensorBinding
         {
             rt.lastValue = rt.isEnabled()
                 ? ParseDouble(owner.methods.getString(rt.key))
-                : (double?)null;
+                : null;
             rt.changeEvent?.Reset();
         }
     }

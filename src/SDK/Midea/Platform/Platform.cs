@@ -199,7 +199,7 @@ namespace SOLNOTEC.SDK.Midea.Platform
             try
             {
                 midea.pollingSeconds = pollingSeconds;
-                midea.displayLight = light == SOLNOTECVariables.off ? false : light == SOLNOTECVariables.on ? (bool?)true : null;
+                midea.displayLight = light == SOLNOTECVariables.off ? false : light == SOLNOTECVariables.on ? true : null;
                 midea.account = account;
                 midea.password = password;
                 // Saved keys are loaded before Link, so midea starts with every key stored so far.
