@@ -762,16 +762,16 @@ internal sealed class WebSocketTransport : TransportBase, IDisposable
                 return;
             }
 
-            CancellationTokenSource linkedToken = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+            CancellationTokenSource timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
             try
             {
-                this.socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, String.Empty, linkedToken.Token)
+                this.socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, String.Empty, timeout.Token)
                     .GetAwaiter()
                     .GetResult();
             }
             finally
             {
-                linkedToken.Dispose();
+                timeout.Dispose();
             }
         }
         catch
