@@ -116,19 +116,19 @@ namespace SOLNOTEC.License
     {
       if (this.disposed)
         return;
-      bool flag = false;
+      bool on = false;
       try
       {
         // An exception from alsoOn is treated as false.
-        flag = this.alsoOn != null && this.alsoOn();
+        on = this.alsoOn != null && this.alsoOn();
       }
       catch (Exception ex)
       {
         this.onException?.Invoke("[SOLNOTECDebugSwitch.PollConfig]", ex);
       }
-      if (flag == this.configOn)
+      if (on == this.configOn)
         return;
-      this.configOn = flag;
+      this.configOn = on;
       this.Evaluate();
     }
 
@@ -144,18 +144,18 @@ namespace SOLNOTEC.License
       this.onConsole?.Invoke("[SOLNOTECDebugSwitch.Evaluate]");
       if (this.disposed)
         return;
-      bool flag;
+      bool on;
       lock (this.syncRoot)
       {
-        flag = this.forceOn || this.configOn || (this.moduleFlag != null && this.moduleFlag.isSet) || (this.sdkFlag != null && this.sdkFlag.isSet);
-        if (flag == this.isOn)
+        on = this.forceOn || this.configOn || (this.moduleFlag != null && this.moduleFlag.isSet) || (this.sdkFlag != null && this.sdkFlag.isSet);
+        if (on == this.isOn)
           return;
-        CrestronConsole.PrintLine(this.module + ": " + this.driverVersion + " Debug: turned " + (flag ? "On" : "Off"));
-        this.SetIsOn(flag);
-        if (flag)
+        CrestronConsole.PrintLine(this.module + ": " + this.driverVersion + " Debug: turned " + (on ? "On" : "Off"));
+        this.SetIsOn(on);
+        if (on)
           this.StartLogger();
       }
-      this.onChanged?.Invoke(flag);
+      this.onChanged?.Invoke(on);
     }
 
     /// <summary>
