@@ -86,11 +86,11 @@ namespace SOLNOTEC.License
       Match match = Match.Empty;
       // "Program Version" is tried first and "Processor Version" only if it fails; a null reply is
       // searched as empty and gives a failed match.
-      foreach (string str in new string[2]{ "Program Version", "Processor Version" })
+      foreach (string label in new string[2]{ "Program Version", "Processor Version" })
       {
         // The pattern needs three dot-separated numbers, allows an optional fourth, and accepts at
         // most one space after the colon.
-        match = Regex.Match(response ?? string.Empty, Regex.Escape(str) + ":[ ]?(([0-9]+)\\.([0-9]+)\\.([0-9]+)\\.?([0-9]*))");
+        match = Regex.Match(response ?? string.Empty, Regex.Escape(label) + ":[ ]?(([0-9]+)\\.([0-9]+)\\.([0-9]+)\\.?([0-9]*))");
         if (match.Success)
           break;
       }
