@@ -63,8 +63,8 @@ internal sealed class DeviceSession : IDisposable
     private readonly object btRxLock = new object();
     private readonly object transcLock = new object();
     /// <summary>
-    /// Raw received bytes not yet split into packets; complete packets move to btPackets for Receive
-    /// to take.
+    /// Raw received bytes not yet split into packets; complete packets move to btPackets for
+    /// Receive to take.
     /// </summary>
     private readonly List<byte> btBuffer = new List<byte>();
     private readonly Queue<byte[]> btPackets = new Queue<byte[]>();
@@ -267,8 +267,7 @@ internal sealed class DeviceSession : IDisposable
 
         if (this.GetProtocolVersion() == 3)
         {
-            Int32 version;
-            return SOLNOTEC.Devices.MideaProtocol.unv3(rs, localKeyCopy, out version);
+            return SOLNOTEC.Devices.MideaProtocol.unv3(rs, localKeyCopy, out _);
         }
         else
         {

@@ -474,8 +474,8 @@ namespace SOLNOTEC.Devices
 				return (false);
 			}
 
-			// mayRetry allows one sign-in retry across both passes: the first token failure drops the
-			// shared session and signs in again, and later failures do not.
+			// mayRetry allows one sign-in retry across both passes: the first token failure drops
+			// the shared session and signs in again, and later failures do not.
 			bool mayRetry = true;
 			// Tokens are requested for two udpid forms of the unit id, true first; the first pair
 			// that authenticates is cached in keys and reported through onKey.

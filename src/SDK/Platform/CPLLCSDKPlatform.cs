@@ -1,6 +1,6 @@
 /*
- * The driver's platform as the host sees it: setup fields through getMethods(), an apply handler that
- * runs after the fields are checked, a link that runs in the background, and the devices it
+ * The driver's platform as the host sees it: setup fields through getMethods(), an apply handler
+ * that runs after the fields are checked, a link that runs in the background, and the devices it
  * pairs, one extension per device id. Debug output is switched by a SOLNOTECDebugSwitch.
  */
 using System;

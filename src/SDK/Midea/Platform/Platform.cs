@@ -136,8 +136,8 @@ namespace SOLNOTEC.SDK.Midea.Platform
             onConsole?.Invoke(string.Format(SOLNOTECVariables.APPLY, SOLNOTECVariables.platformName,
                 action, stepId));
 
-            // Acts only on the link step and only while getErrors() is empty; any other action or step
-            // does nothing.
+            // Acts only on the link step and only while getErrors() is empty; any other action or
+            // step does nothing.
             if (isLinkStep(action, stepId) && getErrors().Count == 0)
             {
                 var address = (getMethods().getString(SOLNOTECVariables.propAddress) ?? string.Empty).Trim();
